@@ -9,7 +9,6 @@
  */
 using System;
 using System.Collections.Generic;
-using FFSPeak.Configuration;
 using Unity.Mathematics;
 using UnityEngine;
 using ProtoPlayerStateDTO = FFSPeak.Protocol.Protobuf.PlayerStateDTO;
@@ -121,7 +120,7 @@ namespace FFSPeak.Network
             // references to it stay valid across updates.
             if (destination.CharacterSyncData == null)
             {
-                destination.CharacterSyncData = new Configuration.CharacterSync();
+                destination.CharacterSyncData = new CharacterSync();
             }
             FromProtoCharacterSync(source.CharacterSyncData, destination.CharacterSyncData);
 
@@ -164,11 +163,11 @@ namespace FFSPeak.Network
         /// CharacterSync. Statuses are added after the initializer because the generated repeated
         /// field has no setter.
         /// </summary>
-        private static FFSPeak.Protocol.Protobuf.CharacterSync ToProtoCharacterSync(Configuration.CharacterSync sync)
+        private static FFSPeak.Protocol.Protobuf.CharacterSync ToProtoCharacterSync(CharacterSync sync)
         {
             if (sync == null)
             {
-                sync = new Configuration.CharacterSync();
+                sync = new CharacterSync();
             }
 
             FFSPeak.Protocol.Protobuf.CharacterSync destination =
@@ -216,7 +215,7 @@ namespace FFSPeak.Network
         /// </summary>
         private static void FromProtoCharacterSync(
             FFSPeak.Protocol.Protobuf.CharacterSync source,
-            Configuration.CharacterSync destination)
+            CharacterSync destination)
         {
             if (destination == null)
             {

@@ -5,7 +5,6 @@
  */
 using System;
 using ExitGames.Client.Photon;
-using FFSPeak.Configuration;
 using FFSPeak.Network;
 using FFSPeak.UI;
 using FFSPeak.UI.AdminMessage;

@@ -5,7 +5,6 @@
  * angle tolerances, and turned back into the game's RopeSyncData by ToRopeSyncData.
  */
 using System;
-using FFSPeak.Configuration;
 using FFSPeak.Network;
 using FFSPeak.Patches;
 using Newtonsoft.Json;

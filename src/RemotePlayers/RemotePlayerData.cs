@@ -14,6 +14,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
+using PlayerStateDTO = FFSPeak.Network.PlayerStateDTO;
 
 namespace FFSPeak.RemotePlayers;
 

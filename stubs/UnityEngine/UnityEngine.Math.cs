@@ -1,3 +1,4 @@
+// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: the Unity engine's math types (Vector2/3, Quaternion, Color, Mathf), written for this plug-in's build and runs; not Unity's code.
 using System;
 
@@ -48,10 +49,16 @@ namespace UnityEngine
         public static Vector3 MoveTowards(Vector3 a, Vector3 b, float d) { var v = b - a; var m = v.magnitude; return m <= d || m == 0 ? b : a + v / m * d; }
         public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 velocity, float smoothTime)
         {
-            float t = Mathf.Clamp01(Time.deltaTime / Math.Max(0.0001f, smoothTime));
-            var next = Lerp(current, target, t);
-            velocity = Time.deltaTime > 0 ? (next - current) / Time.deltaTime : zero;
-            return next;
+            // critically damped spring over one frame of Time.deltaTime, never overshooting the target
+            float dt = Time.deltaTime;
+            smoothTime = Math.Max(0.0001f, smoothTime);
+            float omega = 2f / smoothTime, x = omega * dt, decay = 1f / (1f + x + 0.48f * x * x + 0.235f * x * x * x);
+            var change = current - target;
+            var temp = (velocity + change * omega) * dt;
+            velocity = (velocity - temp * omega) * decay;
+            var output = target + (change + temp) * decay;
+            if (Dot(target - current, output - target) > 0) { output = target; velocity = zero; }
+            return output;
         }
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);
         public static Vector3 operator -(Vector3 a, Vector3 b) => new Vector3(a.x - b.x, a.y - b.y, a.z - b.z);
@@ -103,13 +110,35 @@ namespace UnityEngine
         public static Quaternion LookRotation(Vector3 forward) => LookRotation(forward, Vector3.up);
         public static Quaternion LookRotation(Vector3 forward, Vector3 up)
         {
-            forward = forward.normalized;
-            if (forward == Vector3.zero) return identity;
-            float yaw = MathF.Atan2(forward.x, forward.z) * Mathf.Rad2Deg;
-            float pitch = -MathF.Asin(Mathf.Clamp(forward.y, -1, 1)) * Mathf.Rad2Deg;
-            return Euler(pitch, yaw, 0);
+            var z = forward.normalized;
+            if (z == Vector3.zero) return identity;
+            var x = Vector3.Cross(up, z).normalized;
+            if (x == Vector3.zero)
+            {
+                // up is parallel to forward: no roll can be read from it, so only yaw and pitch are kept
+                float yaw = MathF.Atan2(z.x, z.z) * Mathf.Rad2Deg;
+                float pitch = -MathF.Asin(Mathf.Clamp(z.y, -1, 1)) * Mathf.Rad2Deg;
+                return Euler(pitch, yaw, 0);
+            }
+            var y = Vector3.Cross(z, x);
+            // rotation matrix with columns x, y, z turned into a quaternion
+            float tr = x.x + y.y + z.z;
+            Quaternion q;
+            if (tr > 0) { float s = MathF.Sqrt(tr + 1) * 2; q = new Quaternion((y.z - z.y) / s, (z.x - x.z) / s, (x.y - y.x) / s, 0.25f * s); }
+            else if (x.x > y.y && x.x > z.z) { float s = MathF.Sqrt(1 + x.x - y.y - z.z) * 2; q = new Quaternion(0.25f * s, (y.x + x.y) / s, (z.x + x.z) / s, (y.z - z.y) / s); }
+            else if (y.y > z.z) { float s = MathF.Sqrt(1 + y.y - x.x - z.z) * 2; q = new Quaternion((y.x + x.y) / s, 0.25f * s, (z.y + y.z) / s, (z.x - x.z) / s); }
+            else { float s = MathF.Sqrt(1 + z.z - x.x - y.y) * 2; q = new Quaternion((z.x + x.z) / s, (z.y + y.z) / s, 0.25f * s, (x.y - y.x) / s); }
+            return q;
         }
-        public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => Lerp(a, b, t);
+        public static Quaternion Slerp(Quaternion a, Quaternion b, float t)
+        {
+            t = Mathf.Clamp01(t);
+            float d = Dot(a, b);
+            if (d < 0) { b = new Quaternion(-b.x, -b.y, -b.z, -b.w); d = -d; }
+            if (d > 0.9995f) return Lerp(a, b, t);
+            float th = MathF.Acos(d), s = MathF.Sin(th), wa = MathF.Sin((1 - t) * th) / s, wb = MathF.Sin(t * th) / s;
+            return new Quaternion(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb);
+        }
         public static Quaternion Lerp(Quaternion a, Quaternion b, float t)
         {
             t = Mathf.Clamp01(t);

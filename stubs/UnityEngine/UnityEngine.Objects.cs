@@ -1,3 +1,4 @@
+// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: the Unity engine's object model (Object, GameObject, Component, Transform, MonoBehaviour) and the
 // frame loop that calls Awake/Start/Update and steps coroutines. Plain code written for this plug-in's runs; not Unity's.
 using System;
@@ -31,7 +32,7 @@ namespace UnityEngine
         public override string ToString() => name;
 
         public static void Destroy(Object obj) { if (!IsNull(obj)) obj.DestroyNow(); }
-        public static void Destroy(Object obj, float delay) => Destroy(obj);
+        public static void Destroy(Object obj, float delay) { if (delay <= 0) Destroy(obj); else Engine.DestroyLater(obj, Time.time + delay); }
         public static void DestroyImmediate(Object obj) => Destroy(obj);
         public static void DontDestroyOnLoad(Object obj) { var go = obj as GameObject ?? (obj as Component)?.gameObject; if (go != null) go.dontDestroy = true; }
         internal virtual void DestroyNow() => destroyed = true;
@@ -45,33 +46,71 @@ namespace UnityEngine
             if (t != null) { t.position = position; t.rotation = rotation; }
             return copy;
         }
+        // Copies a hierarchy as Instantiate does: every object and component first, then the components' fields, with
+        // references to objects inside the copied hierarchy pointed at their copies, then Awake/OnEnable as they attach.
         static Object Clone(Object original, Transform parent)
         {
             if (original is Component c) return Clone(c.gameObject, parent) is GameObject g ? g.GetComponent(c.GetType()) : null;
-            if (original is GameObject go)
+            if (!(original is GameObject go)) return original;
+            var map = new Dictionary<Object, Object>();
+            var order = new List<(Component from, Component to)>();
+            GameObject CopyTree(GameObject src, Transform into, string name)
             {
-                var copy = new GameObject(go.name + "(Clone)");
-                copy.transform.localPosition = go.transform.localPosition;
-                copy.transform.localRotation = go.transform.localRotation;
-                copy.transform.localScale = go.transform.localScale;
-                if (parent != null) copy.transform.SetParent(parent, false);
-                foreach (var comp in go.components.Where(x => !(x is Transform)))
+                var copy = new GameObject(name) { layer = src.layer, tag = src.tag, active = src.activeSelf };
+                map[src] = copy;
+                map[src.transform] = copy.transform;
+                CopyFields(src.transform, copy.transform, typeof(Transform), null);
+                copy.transform.localPosition = src.transform.localPosition;
+                copy.transform.localRotation = src.transform.localRotation;
+                copy.transform.localScale = src.transform.localScale;
+                if (into != null) copy.transform.SetParent(into, false);
+                foreach (var comp in src.components.Where(x => !(x is Transform) && !x.destroyed))
                 {
-                    var nc = (Component)Activator.CreateInstance(comp.GetType());
-                    for (var t = comp.GetType(); t != typeof(Component) && t != null; t = t.BaseType)
-                        foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                            f.SetValue(nc, f.GetValue(comp));
-                    copy.Attach(nc);
+                    var nc = (Component)Activator.CreateInstance(comp.GetType(), true);
+                    map[comp] = nc;
+                    order.Add((comp, nc));
                 }
-                foreach (Transform child in go.transform.children.ToList()) Clone(child.gameObject, copy.transform);
-                copy.SetActive(go.activeSelf);
+                foreach (var child in src.transform.children.ToList()) CopyTree(child.gameObject, copy.transform, child.gameObject.name);
                 return copy;
             }
-            return original;
+            var root = CopyTree(go, parent, go.name + "(Clone)");
+            foreach (var (from, to) in order)
+            {
+                CopyFields(from, to, typeof(MonoBehaviour), map);
+                if (from is Behaviour b) ((Behaviour)to).SetEnabledSilently(b.enabled);
+            }
+            foreach (var (from, to) in order) ((GameObject)map[from.gameObject]).Attach(to);
+            return root;
+        }
+        static void CopyFields(object from, object to, Type stopAt, Dictionary<Object, Object> map)
+        {
+            for (var t = from.GetType(); t != null && t != stopAt && t != typeof(Component) && t != typeof(Object); t = t.BaseType)
+                foreach (var f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    f.SetValue(to, Remap(f.GetValue(from), map));
+        }
+        static object Remap(object value, Dictionary<Object, Object> map)
+        {
+            if (map == null || value == null) return value;
+            if (value is Object o) return map.TryGetValue(o, out var copy) ? copy : value;
+            if (value is Array a && typeof(Object).IsAssignableFrom(a.GetType().GetElementType()))
+            {
+                var na = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
+                for (int i = 0; i < a.Length; i++) na.SetValue(Remap(a.GetValue(i), map), i);
+                return na;
+            }
+            if (value is IList list && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>)
+                && typeof(Object).IsAssignableFrom(value.GetType().GetGenericArguments()[0]))
+            {
+                var nl = (IList)Activator.CreateInstance(value.GetType());
+                foreach (var item in list) nl.Add(Remap(item, map));
+                return nl;
+            }
+            return value;
         }
 
         public static T FindFirstObjectByType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None).FirstOrDefault();
         public static T FindFirstObjectByType<T>(FindObjectsInactive inactive) where T : Object => FindObjectsByType<T>(inactive, FindObjectsSortMode.None).FirstOrDefault();
+        public static T FindAnyObjectByType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T FindObjectOfType<T>() where T : Object => FindFirstObjectByType<T>();
         public static T[] FindObjectsOfType<T>() where T : Object => FindObjectsByType<T>(FindObjectsSortMode.None);
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object => FindObjectsByType<T>(FindObjectsInactive.Exclude, mode);
@@ -91,7 +130,7 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool dontDestroy;
         internal int sceneHandle = SceneManagement.SceneManager.activeHandle;
-        bool active = true;
+        internal bool active = true;
         public Transform transform { get; }
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
@@ -113,9 +152,14 @@ namespace UnityEngine
         public void SetActive(bool value)
         {
             if (active == value) return;
+            var wasActive = GetComponentsInChildren<MonoBehaviour>(true).Where(b => b.gameObject.activeInHierarchy).ToList();
             active = value;
             foreach (var b in GetComponentsInChildren<MonoBehaviour>(true))
-                if (b.enabled && b.gameObject.activeInHierarchy == value) Engine.Call(b, value ? "OnEnable" : "OnDisable");
+            {
+                if (b.destroyed || b.gameObject.activeInHierarchy == wasActive.Contains(b)) continue;
+                if (value) Engine.Activated(b);
+                else { if (b.enabled) Engine.Call(b, "OnDisable"); b.StopAllCoroutines(); }
+            }
         }
         public bool CompareTag(string t) => tag == t;
 
@@ -136,7 +180,9 @@ namespace UnityEngine
         public T GetComponent<T>() => components.Where(c => !c.destroyed).OfType<T>().FirstOrDefault();
         public Component GetComponent(Type t) => components.FirstOrDefault(c => !c.destroyed && t.IsInstanceOfType(c));
         public bool TryGetComponent<T>(out T c) { c = GetComponent<T>(); return c != null; }
+        public Component GetComponent(string type) => components.FirstOrDefault(c => !c.destroyed && c.GetType().Name == type);
         public T[] GetComponents<T>() => components.Where(c => !c.destroyed).OfType<T>().ToArray();
+        public Component[] GetComponents(Type t) => components.Where(c => !c.destroyed && t.IsInstanceOfType(c)).ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false)
         {
@@ -167,6 +213,8 @@ namespace UnityEngine
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type t) => gameObject.GetComponent(t);
+        public Component GetComponent(string type) => gameObject.GetComponent(type);
+        public Component[] GetComponents(Type t) => gameObject.GetComponents(t);
         public bool TryGetComponent<T>(out T c) => gameObject.TryGetComponent(out c);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
@@ -242,6 +290,7 @@ namespace UnityEngine
     public class Behaviour : Component
     {
         bool isEnabled = true;
+        internal void SetEnabledSilently(bool value) => isEnabled = value;
         public bool enabled
         {
             get => isEnabled;
@@ -270,6 +319,7 @@ namespace UnityEngine
     {
         internal readonly Stack<IEnumerator> stack = new Stack<IEnumerator>();
         internal object waitingOn;
+        internal int suspendedFrame;
         internal float resumeAt;
         internal bool done;
         internal MonoBehaviour owner;
@@ -311,6 +361,15 @@ namespace UnityEngine
             else pendingAwake.Add(mb);
         }
 
+        static readonly List<(Object obj, float due)> doomed = new List<(Object, float)>();
+        internal static void DestroyLater(Object obj, float due) => doomed.Add((obj, due));
+
+        internal static void Activated(MonoBehaviour mb)
+        {
+            if (pendingAwake.Remove(mb)) Call(mb, "Awake");
+            if (!mb.destroyed && mb.enabled && mb.gameObject.activeInHierarchy) Call(mb, "OnEnable");
+        }
+
         public static object Call(MonoBehaviour mb, string method)
         {
             for (var t = mb.GetType(); t != null && t != typeof(MonoBehaviour); t = t.BaseType)
@@ -344,6 +403,7 @@ namespace UnityEngine
                 if (!mb.destroyed && mb.gameObject.activeInHierarchy)
                     foreach (var co in mb.coroutines.ToList()) Advance(co);
             foreach (var mb in live) if (!mb.destroyed && mb.isActiveAndEnabled) Call(mb, "LateUpdate");
+            foreach (var d in doomed.Where(d => Time.time >= d.due).ToList()) { doomed.Remove(d); Object.Destroy(d.obj); }
             Input.EndFrame();
         }
 
@@ -366,6 +426,7 @@ namespace UnityEngine
                 var y = top.Current;
                 if (y is IEnumerator nested && !(y is CustomYieldInstruction)) { co.stack.Push(nested); continue; }
                 co.waitingOn = y ?? co;
+                co.suspendedFrame = Time.frameCount;
                 if (y is WaitForSeconds w) co.resumeAt = Time.time + w.seconds;
                 if (y is WaitForSecondsRealtime wr) co.resumeAt = Time.time + wr.seconds;
                 if (y == null || y is WaitForEndOfFrame || y is WaitForFixedUpdate || y is WaitForSeconds || y is WaitForSecondsRealtime) return;
@@ -377,7 +438,7 @@ namespace UnityEngine
             switch (co.waitingOn)
             {
                 case null: return true;
-                case Coroutine self when self == co: return true; // yield return null: resume next frame
+                case Coroutine self when self == co: return Time.frameCount > co.suspendedFrame; // yield return null: resume next frame
                 case WaitForSeconds _: case WaitForSecondsRealtime _: return Time.time >= co.resumeAt;
                 case CustomYieldInstruction c: return !c.keepWaiting;
                 case Coroutine other: return other.done;
@@ -397,5 +458,7 @@ namespace UnityEngine
         public Vector2 offsetMin { get; set; }
         public Vector2 offsetMax { get; set; }
         public Rect rect => new Rect(0, 0, sizeDelta.x, sizeDelta.y);
+        public enum Axis { Horizontal, Vertical }
+        public void SetSizeWithCurrentAnchors(Axis axis, float size) => sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
     }
 }

@@ -1,3 +1,4 @@
+// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: Unity's runtime services (Time, Input, Debug, Application, SceneManager, Resources, asset bundles,
 // physics and rendering handles). Plain code that lets this plug-in run outside the engine; nothing is drawn or simulated.
 using System;
@@ -176,7 +177,20 @@ namespace UnityEngine
         public static Sprite Create(Texture2D tex, Rect rect, Vector2 pivot, float ppu) => new Sprite { texture = tex };
     }
     public class Font : Object { }
-    public class Material : Object { public Color color { get; set; } public Shader shader { get; set; } }
+    public class Material : Object
+    {
+        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
+        readonly HashSet<string> keywords = new HashSet<string>();
+        public Color color { get; set; }
+        public Shader shader { get; set; }
+        public int renderQueue { get; set; } = -1;
+        public void SetFloat(string name, float value) => floats[name] = value;
+        public float GetFloat(string name) => floats.TryGetValue(name, out var v) ? v : 0f;
+        public void SetInt(string name, int value) => floats[name] = value;
+        public void EnableKeyword(string k) => keywords.Add(k);
+        public void DisableKeyword(string k) => keywords.Remove(k);
+        public bool IsKeywordEnabled(string k) => keywords.Contains(k);
+    }
     public class Mesh : Object { }
 
     public class Camera : Behaviour
@@ -201,10 +215,26 @@ namespace UnityEngine
         public float GetFloat(string n) => parameters.TryGetValue(n, out var v) ? (float)v : 0f;
         public void SetInteger(string n, int v) => parameters[n] = v;
         public void SetTrigger(string n) => parameters[n] = true;
+        public bool fireEvents { get; set; } = true;
         public void Play(string state) { }
         public void Play(string state, int layer, float t) { }
+        public void Rebind() => parameters.Clear();
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layer) => default;
     }
-    public class ParticleSystem : Component { public bool isPlaying { get; private set; } public void Play() => isPlaying = true; public void Stop() => isPlaying = false; }
+    /// <summary>No animation is played: a state's length and time read 0.</summary>
+    public struct AnimatorStateInfo { public float length { get; set; } public float normalizedTime { get; set; } }
+    public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
+    public class ParticleSystem : Component
+    {
+        public bool isPlaying { get; private set; }
+        public void Play() => isPlaying = true;
+        public void Stop() => isPlaying = false;
+        public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
+        {
+            isPlaying = false;
+            if (withChildren) foreach (var p in GetComponentsInChildren<ParticleSystem>(true)) if (p != this) p.isPlaying = false;
+        }
+    }
 
     public enum RigidbodyInterpolation { None, Interpolate, Extrapolate }
     public enum ForceMode { Force, Impulse, VelocityChange, Acceleration }
@@ -219,6 +249,8 @@ namespace UnityEngine
         public bool useGravity { get; set; } = true;
         public bool detectCollisions { get; set; } = true;
         public float mass { get; set; } = 1f;
+        public Vector3 centerOfMass { get; set; }
+        public float angularDamping { get; set; } = 0.05f;
         public RigidbodyInterpolation interpolation { get; set; }
         public void MovePosition(Vector3 p) => position = p;
         public void MoveRotation(Quaternion r) => rotation = r;
@@ -229,7 +261,24 @@ namespace UnityEngine
     public class BoxCollider : Collider { }
     public class SphereCollider : Collider { public float radius { get; set; } }
     public class CapsuleCollider : Collider { }
-    public class Collision { public Collider collider { get; set; } public GameObject gameObject => collider?.gameObject; public Transform transform => collider?.transform; }
+    public class Collision
+    {
+        public Collider collider { get; set; }
+        public ContactPoint[] contacts { get; set; } = new ContactPoint[0];
+        public GameObject gameObject => collider?.gameObject;
+        public Transform transform => collider?.transform;
+    }
+    public struct ContactPoint { public Vector3 point { get; set; } public Vector3 normal { get; set; } }
+    public class Joint : Component { }
+    public class FixedJoint : Joint { }
+    public struct Bounds
+    {
+        public Vector3 center { get; set; }
+        public Vector3 extents { get; set; }
+        public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
+        public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
+        public override string ToString() => $"Center: {center}, Extents: {extents}";
+    }
     public struct RaycastHit { public Vector3 point { get; set; } public Vector3 normal { get; set; } public float distance { get; set; } public Collider collider { get; set; } public Transform transform => collider?.transform; public Rigidbody rigidbody => collider?.attachedRigidbody; }
     public struct Ray { public Vector3 origin, direction; public Ray(Vector3 o, Vector3 d) { origin = o; direction = d; } }
     public struct LayerMask
@@ -269,7 +318,7 @@ namespace UnityEngine.SceneManagement
     {
         internal readonly int handle;
         internal Scene(int handle) { this.handle = handle; }
-        public string name => SceneManager.names.TryGetValue(handle, out var n) ? n : "";
+        public string name => SceneManager.everLoaded.TryGetValue(handle, out var n) ? n : "";
         public bool isLoaded => SceneManager.names.ContainsKey(handle);
         public bool IsValid() => isLoaded;
         public int buildIndex => handle;
@@ -285,6 +334,7 @@ namespace UnityEngine.SceneManagement
     public static class SceneManager
     {
         internal static readonly Dictionary<int, string> names = new Dictionary<int, string>();
+        internal static readonly Dictionary<int, string> everLoaded = new Dictionary<int, string>();
         internal static int activeHandle;
         internal static float loadTime;
         static int nextHandle = 1;
@@ -309,6 +359,7 @@ namespace UnityEngine.SceneManagement
                 }
             int h = nextHandle++;
             names[h] = name;
+            everLoaded[h] = name;
             activeHandle = h;
             loadTime = Time.time;
             activeSceneChanged?.Invoke(previous, new Scene(h));

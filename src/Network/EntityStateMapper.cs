@@ -15,6 +15,8 @@ using System.Globalization;
 using FFSPeak.Protocol.Protobuf;
 using Google.Protobuf;
 using UnityEngine;
+using Quaternion = UnityEngine.Quaternion;
+using Vector3 = UnityEngine.Vector3;
 
 namespace FFSPeak.Network
 {

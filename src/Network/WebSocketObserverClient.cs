@@ -318,27 +318,27 @@ namespace FFSPeak.Network
             // pooled DTO. OnBinary routes protobuf envelopes by oneof case. Player and mob state
             // each have a JSON and a protobuf path that end in the same event.
             _wsClient.On("registered", OnRegistered);
-            _wsClient.On<JToken>("initial_state", OnInitialStateReceived);
-            _wsClient.OnRaw<JsonTextReader>("player_state", OnPlayerStateUpdateReceived);
+            _wsClient.On("initial_state", OnInitialStateReceived);
+            _wsClient.OnRaw("player_state", OnPlayerStateUpdateReceived);
             _wsClient.OnBinary(BinaryEnvelope.ContentOneofCase.PlayerState, OnPlayerStateBinaryReceived);
             _wsClient.OnBinary(BinaryEnvelope.ContentOneofCase.MobState, OnMobStateBinaryReceived);
             _wsClient.OnBinary(BinaryEnvelope.ContentOneofCase.EntityState, OnEntityStateBinaryReceived);
             _wsClient.OnBinary(BinaryEnvelope.ContentOneofCase.PersistentPlayerState, OnPersistentPlayerStateBinaryReceived);
-            _wsClient.On<JToken>("player_customization", OnPlayerCustomizationUpdateReceived);
-            _wsClient.On<JToken>("item_change", OnItemChangeReceived);
-            _wsClient.On<JToken>("level_stats", OnLevelStatsReceived);
-            _wsClient.On<JToken>("sync_time", OnTimeSyncReceived);
-            _wsClient.On<JToken>("player_disconnect", OnPlayerDisconnectReceived);
-            _wsClient.On<JToken>("item_state", OnItemStateReceived);
-            _wsClient.On<JToken>("item_constructed", OnItemConstructedReceived);
-            _wsClient.On<JToken>("rope_sync", OnRopeSyncReceived);
-            _wsClient.On<JToken>("game_event", OnGameEventReceived);
-            _wsClient.On<JToken>("player_event", OnPlayerEventReceived);
-            _wsClient.On<JToken>("player_left_joined", OnPlayerLeftJoinedReceived);
-            _wsClient.On<JToken>("mob_state", OnMobStateReceived);
-            _wsClient.On<JToken>("error", OnError);
-            _wsClient.On<JToken>("lobby_joined", OnLobbyJoined);
-            _wsClient.On<JToken>("unauthorized_mod", OnUnauthorizedModReceived);
+            _wsClient.On("player_customization", OnPlayerCustomizationUpdateReceived);
+            _wsClient.On("item_change", OnItemChangeReceived);
+            _wsClient.On("level_stats", OnLevelStatsReceived);
+            _wsClient.On("sync_time", OnTimeSyncReceived);
+            _wsClient.On("player_disconnect", OnPlayerDisconnectReceived);
+            _wsClient.On("item_state", OnItemStateReceived);
+            _wsClient.On("item_constructed", OnItemConstructedReceived);
+            _wsClient.On("rope_sync", OnRopeSyncReceived);
+            _wsClient.On("game_event", OnGameEventReceived);
+            _wsClient.On("player_event", OnPlayerEventReceived);
+            _wsClient.On("player_left_joined", OnPlayerLeftJoinedReceived);
+            _wsClient.On("mob_state", OnMobStateReceived);
+            _wsClient.On("error", OnError);
+            _wsClient.On("lobby_joined", OnLobbyJoined);
+            _wsClient.On("unauthorized_mod", OnUnauthorizedModReceived);
 
             // Logged once all bindings are in place.
             _logger.LogMessage("WebSocketObserverClient initialized");

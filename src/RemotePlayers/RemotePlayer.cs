@@ -14,7 +14,6 @@ using Photon.Voice.Unity;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
-using UnityEngine.Video;
 using Zorro.Core;
 using Renderer = UnityEngine.Renderer;
 

@@ -15,6 +15,8 @@ using System.Collections.Generic;
 using System.Linq;
 using UnityEngine;
 using PlayerStateDTO = FFSPeak.Network.PlayerStateDTO;
+using Vector3 = UnityEngine.Vector3;
+using Quaternion = UnityEngine.Quaternion;
 
 namespace FFSPeak.RemotePlayers;
 

@@ -11,7 +11,6 @@
 using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
-using FFSPeak.Peak_ItemSpawnSync;
 using HarmonyLib;
 using TMPro;
 using UnityEngine;

@@ -14,16 +14,10 @@ using System.Collections;
 using System.Collections.Generic;
 using FFSPeak.CameraSystem;
 using FFSPeak.Network;
-using FFSPeak.SpectatingSystem;
-using FFSPeak.Utility;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UIElements;
-using Zorro.ControllerSupport;
 using Zorro.Core;
-using Zorro.Core.CLI;
-using Zorro.Core.Serizalization;
-using Zorro.UI;
 using Object = System.Object;
 
 namespace FFSPeak.UI

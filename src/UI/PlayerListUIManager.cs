@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Logging;
 using FFSPeak.RemotePlayers;
-using FFSPeak.Settings;
 using FFSPeak.UI;
 using UnityEngine;
 

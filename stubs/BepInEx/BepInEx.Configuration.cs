@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: BepInEx's configuration (ConfigFile, ConfigEntry<T>, ConfigDefinition, ConfigDescription, KeyboardShortcut).
 // A ConfigFile keeps one entry per section/key; Bind returns the existing entry when the pair is bound again. Values
 // are kept in a plain text file ("[Section]" headers, "Key = value" lines, '#' comments): values found in the file when

@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: the BepInEx plug-in loader's core (BaseUnityPlugin, the plug-in attributes, PluginInfo, Paths and
 // the Chainloader's table of loaded plug-ins). Nothing is scanned or loaded from disk: a plug-in becomes "loaded" when
 // the host creates it (GameObject.AddComponent), which registers its PluginInfo in Chainloader.PluginInfos.

@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: BepInEx's logging (ManualLogSource). Each line goes to the console as "[Level  :    Source] message".
 using System;
 

@@ -1,3 +1,4 @@
+// Host stand-in: the game's own types (global namespace, Peak, Zorro), written from this plug-in's calls; not the game's code.
 using UnityEngine;
 using Photon.Pun;
 public class Character : MonoBehaviourPun { public void Fall(float a){} public void WarpPlayer(Vector3 p, bool poof){} }
@@ -68,8 +69,4 @@ public class MountainProgressHandler : Zorro.Core.Singleton<MountainProgressHand
 public class CursorHandler : Zorro.Core.Singleton<CursorHandler> {}
 public class Customization : Zorro.Core.Singleton<Customization> {}
 namespace Zorro.Core { public struct Optionable<T> {} public class Singleton<T> : MonoBehaviour where T : Singleton<T> {} }
-namespace Zorro.Core.CLI { }
-namespace Zorro.Core.Serizalization { }
-namespace Zorro.Settings { }
-namespace Zorro.UI { }
-namespace Zorro.ControllerSupport { }
+namespace Zorro.Settings { public enum OffOnMode { OFF, ON } }

@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: the item-spawn-sync plug-in's spawner patch. It patches nothing here (there is no game to patch); the
 // host raises OnItemsSpawned with RaiseItemsSpawned when its stand-in spawner has spawned items.
 // Needs Photon.Pun.PhotonView from the Photon stand-ins.

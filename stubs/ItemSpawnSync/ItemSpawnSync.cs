@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: the item-spawn-sync plug-in that this plug-in hard-depends on, written only from how src/ calls it.
 // The host adds ItemSpawnSync.Plugin to a GameObject (before the FFSPeak plug-in, whose Awake uses Instance); its Awake
 // binds the five shortcuts and sets Instance. Spawn data is kept as the JSON it was read from (MapSpawnerData keeps every

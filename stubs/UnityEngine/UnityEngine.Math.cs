@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: the Unity engine's math types (Vector2/3, Quaternion, Color, Mathf), written for this plug-in's build and runs; not Unity's code.
 using System;
 

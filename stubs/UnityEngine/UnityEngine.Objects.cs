@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: the Unity engine's object model (Object, GameObject, Component, Transform, MonoBehaviour) and the
 // frame loop that calls Awake/Start/Update and steps coroutines. Plain code written for this plug-in's runs; not Unity's.
 using System;

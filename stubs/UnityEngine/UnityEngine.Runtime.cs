@@ -1,4 +1,3 @@
-// HELPERS: read /work/main/stubs/00-READ-FIRST-HELPERS.md before writing stand-ins (rules: no published source, private compile check in /tmp, no git, no building src/stubs projects directly).
 // Host stand-in: Unity's runtime services (Time, Input, Debug, Application, SceneManager, Resources, asset bundles,
 // physics and rendering handles). Plain code that lets this plug-in run outside the engine; nothing is drawn or simulated.
 using System;

@@ -569,7 +569,7 @@ namespace FFSPeak.CameraSystem
                 isUIMode = altHeld;
                 cursorHotspotField.SetValue(cursorAnimation, isUIMode ? new Vector2(32f, 0f) : new Vector2(32f, 32f));
                 Cursor.SetCursor(cursorAnimation.cursorOpen, (Vector2)cursorHotspotField.GetValue(cursorAnimation), CursorMode.Auto);
-                Singleton<CursorHandler>.Instance.isMenuScene = isUIMode;
+                Zorro.Core.Singleton<CursorHandler>.Instance.isMenuScene = isUIMode;
 
                 // When Alt is released, the look velocity is cleared and lookData is rebuilt from
                 // the camera's current forward direction, so the god cam resumes from the view it

@@ -27,7 +27,9 @@ namespace FFSPeak.Network
             InExternalBackpack,
             FromExternalBackpack,
             Equipped,
-            SlotEmptied
+            SlotEmptied,
+            Stored,
+            Backpack
         }
 
         public int ItemViewId;

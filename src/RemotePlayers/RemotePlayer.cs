@@ -1436,12 +1436,12 @@ public class RemotePlayer : MonoBehaviour
                 {
                     Customization = new CharacterCustomizationData
                     {
-                        currentSkin = Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Skin),
-                        currentEyes = Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Eyes),
-                        currentMouth = Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Mouth),
-                        currentHat = Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Hat),
-                        currentAccessory = Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Accessory),
-                        currentSash = Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Sash)
+                        currentSkin = Zorro.Core.Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Skin),
+                        currentEyes = Zorro.Core.Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Eyes),
+                        currentMouth = Zorro.Core.Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Mouth),
+                        currentHat = Zorro.Core.Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Hat),
+                        currentAccessory = Zorro.Core.Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Accessory),
+                        currentSash = Zorro.Core.Singleton<Customization>.Instance.GetRandomUnlockedIndex(Customization.Type.Sash)
                     }
                 };
             }

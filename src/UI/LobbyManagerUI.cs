@@ -235,7 +235,7 @@ namespace FFSPeak.UI
                     new Vector2(32, 0));
                 Cursor.SetCursor(cursorAnimation.cursorOpen,
                     (Vector2)FreeCam.cursorHotspotField.GetValue(cursorAnimation), CursorMode.Auto);
-                Singleton<CursorHandler>.Instance.isMenuScene = true;
+                Zorro.Core.Singleton<CursorHandler>.Instance.isMenuScene = true;
             }
         }
 

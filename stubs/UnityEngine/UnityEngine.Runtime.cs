@@ -315,7 +315,7 @@ namespace UnityEngine.SceneManagement
 
     public struct Scene
     {
-        internal readonly int handle;
+        public readonly int handle;
         internal Scene(int handle) { this.handle = handle; }
         public string name => SceneManager.everLoaded.TryGetValue(handle, out var n) ? n : "";
         public bool isLoaded => SceneManager.names.ContainsKey(handle);

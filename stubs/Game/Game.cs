@@ -32,6 +32,16 @@ public class Character : MonoBehaviourPun
     void UpdateVariablesFixed() {}
     void ClampSinceGrounded(float max) {}
     Rigidbody GetBodypartRig(BodypartType part) => refs.ragdoll != null && refs.ragdoll.partDict.TryGetValue(part, out var b) ? b.Rig : null;
+    void Awake()
+    {
+        data = GetComponent<CharacterData>();
+        refs = new CharacterRefs
+        {
+            view = GetComponent<PhotonView>(), ragdoll = GetComponent<CharacterRagdoll>(), afflictions = GetComponent<CharacterAfflictions>(),
+            items = GetComponent<CharacterItems>(), movement = GetComponent<CharacterMovement>(), customization = GetComponent<CharacterCustomization>(),
+            balloons = GetComponent<CharacterBalloons>(), rigCreator = transform, hip = System.Linq.Enumerable.FirstOrDefault(GetComponentsInChildren<Bodypart>(), p => p.partType == BodypartType.Hip),
+        };
+    }
 }
 public class CharacterRefs
 {
@@ -104,6 +114,13 @@ public class CharacterRagdoll : MonoBehaviour
     public List<Bodypart> partList = new List<Bodypart>();
     public Dictionary<BodypartType, Bodypart> partDict = new Dictionary<BodypartType, Bodypart>();
     public List<Rigidbody> rigidbodies = new List<Rigidbody>();
+    void Awake()
+    {
+        partList = new List<Bodypart>(GetComponentsInChildren<Bodypart>());
+        partDict = new Dictionary<BodypartType, Bodypart>();
+        foreach (var part in partList) partDict[part.partType] = part;
+        rigidbodies = partList.ConvertAll(part => part.rig);
+    }
     public void ToggleKinematic(bool kinematic) { foreach (var rb in rigidbodies) if (rb != null) rb.isKinematic = kinematic; }
     public static bool TryGetCharacterFromCollider(Collider collider, out Character character) { character = collider != null ? collider.GetComponentInParent<Character>() : null; return character != null; }
 }
@@ -133,7 +150,7 @@ public class BackpackVisuals : MonoBehaviour { public void SetViewActive(bool ac
 public class CharacterBalloons : MonoBehaviour { List<TiedBalloon> tiedBalloons = new List<TiedBalloon>(); }
 public class TiedBalloon : MonoBehaviour { public Renderer balloonRenderer; public void Pop() => Destroy(gameObject); }
 public class CharacterStats : MonoBehaviour { public static float unitsToMeters = 1f; }
-public class Bodypart : MonoBehaviour { public BodypartType partType; public Rigidbody rig; public Rigidbody Rig => rig; }
+public class Bodypart : MonoBehaviour { public BodypartType partType; public Rigidbody rig; public Rigidbody Rig => rig; void Awake() => rig ??= GetComponent<Rigidbody>(); }
 public enum BodypartType { Hip, Torso, Hand_L, Hand_R }
 public class Player : MonoBehaviourPun
 {

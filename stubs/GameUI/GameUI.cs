@@ -7,7 +7,7 @@ using Zorro.Settings;
 public class EmoteWheel : MonoBehaviour { void Update() {} void Choose() {} }
 public class Interaction : MonoBehaviour { public bool canInteract { get; set; } }
 public class GodCam : MonoBehaviour { Vector3 vel; Vector2 lookVel; Vector2 lookData; }
-public class MainCameraMovement : MonoBehaviour { public static Character specCharacter; public GodCam godcam; bool isGodCam; }
+public class MainCameraMovement : MonoBehaviour { public static Character specCharacter; public GodCam godcam; bool isGodCam; void Awake() => godcam = GetComponent<GodCam>(); }
 public class MainCamera : MonoBehaviour { public static MainCamera instance; }
 public class GUIManager : MonoBehaviour
 {

@@ -162,6 +162,6 @@ public class RemoveAfterSeconds : MonoBehaviour {}
 public class PropSpawner : MonoBehaviour {}
 public class GhostBallExplosionField : MonoBehaviour {}
 public class Biome : MonoBehaviour {}
-public class AirportCheckInKiosk : MonoBehaviourPun { [PunRPC] void BeginIslandLoadRPC(string levelName, int ascent, byte[] runSettings) {} }
+public class AirportCheckInKiosk : MonoBehaviourPun { [PunRPC] void BeginIslandLoadRPC(string levelName, int ascent, byte[] runSettings) => UnityEngine.SceneManagement.SceneManager.LoadScene(levelName); }
 public class PeakHandler : MonoBehaviour { public GameObject flareBox; }
 public class PhysicsSyncer : MonoBehaviour {}

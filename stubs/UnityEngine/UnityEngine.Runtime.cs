@@ -145,14 +145,26 @@ namespace UnityEngine
         public static T Load<T>(string path) where T : Object => null;
     }
 
-    /// <summary>Reads the names of the files an asset bundle would hold: a bundle here is any file; its names are its lines.</summary>
+    /// <summary>An asset bundle here is a zip of the plug-in's Assets folder; each entry is named "assets/" + its path, in
+    /// lower case. A layout (.uxml) loads as a VisualTreeAsset; other assets (panel settings, themes) load empty.</summary>
     public class AssetBundle : Object
     {
-        readonly string[] names;
-        AssetBundle(string[] names) { this.names = names; }
-        public static AssetBundle LoadFromFile(string path) => System.IO.File.Exists(path) ? new AssetBundle(System.IO.File.ReadAllLines(path)) : null;
-        public string[] GetAllAssetNames() => names;
-        public T LoadAsset<T>(string name) where T : Object => null;
+        readonly Dictionary<string, string> texts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public static AssetBundle LoadFromFile(string path)
+        {
+            if (!System.IO.File.Exists(path)) return null;
+            var bundle = new AssetBundle();
+            using var zip = System.IO.Compression.ZipFile.OpenRead(path);
+            foreach (var entry in zip.Entries.Where(e => e.Name != ""))
+                using (var reader = new System.IO.StreamReader(entry.Open())) bundle.texts["assets/" + entry.FullName.Replace('\\', '/').ToLowerInvariant()] = reader.ReadToEnd();
+            return bundle;
+        }
+        public string[] GetAllAssetNames() => texts.Keys.ToArray();
+        public T LoadAsset<T>(string name) where T : Object
+        {
+            if (!texts.TryGetValue(name, out var text)) return null;
+            return typeof(T) == typeof(UnityEngine.UIElements.VisualTreeAsset) ? UnityEngine.UIElements.VisualTreeAsset.FromUxml(text) as T : Activator.CreateInstance<T>();
+        }
         public void Unload(bool all) { }
     }
 

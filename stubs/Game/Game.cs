@@ -23,7 +23,7 @@ public class Character : MonoBehaviourPun
     public Vector3 LastLivingPosition { get; private set; }
     public float GetMaxStamina() => Mathf.Max(0f, 1f - (refs.afflictions != null ? refs.afflictions.statusSum : 0f));
     public void Fall(float seconds) {}
-    public void WarpPlayer(Vector3 position, bool poof) {}
+    public void WarpPlayer(Vector3 position, bool poof) => transform.position = position;
     public void PlayPoofVFX(Vector3 position) {}
     float extraStamina;
     public void SetExtraStamina(float amount) => extraStamina = amount;
@@ -35,6 +35,7 @@ public class Character : MonoBehaviourPun
     void Awake()
     {
         data = GetComponent<CharacterData>();
+        input = GetComponent<CharacterInput>();
         refs = new CharacterRefs
         {
             view = GetComponent<PhotonView>(), ragdoll = GetComponent<CharacterRagdoll>(), afflictions = GetComponent<CharacterAfflictions>(),
@@ -70,7 +71,8 @@ public class CharacterData : MonoBehaviour
 }
 public class CharacterInput : MonoBehaviour
 {
-    public static UnityEngine.InputSystem.InputAction action_moveForward, action_moveBackward, action_jump, action_crouch, action_drop, action_look;
+    public static UnityEngine.InputSystem.InputAction action_moveForward = new("MoveForward"), action_moveBackward = new("MoveBackward"),
+        action_jump = new("Jump"), action_crouch = new("Crouch"), action_drop = new("Drop"), action_look = new("Look");
     public bool pauseWasPressed;
 }
 public class CharacterAfflictions : MonoBehaviourPun

@@ -30,7 +30,7 @@ public class StaminaBar : MonoBehaviour
 public class BarAffliction : MonoBehaviour { public bool isPetrify; public CharacterAfflictions.STATUSTYPE afflictionType; public float size; public void UpdateAffliction(StaminaBar bar) {} }
 public class UIPlayerNames : MonoBehaviour { public PlayerName[] playerNameText; }
 public class PlayerName : MonoBehaviour { public TextMeshProUGUI text; }
-public class IsLookedAt : MonoBehaviour { int index; public float visibleDistance, visibleAngle; }
+public class IsLookedAt : MonoBehaviour { static int taken; int index; public float visibleDistance, visibleAngle; void Awake() => index = taken++; } // each name tag its own slot of UIPlayerNames
 public class PauseMenuHandler : MonoBehaviour { void Update() {} }
 public class PauseMenuControlsPage : MonoBehaviour { public UnityEngine.UI.Button backButton; void OnEnable() {} }
 public class CursorAnimation : MonoBehaviour { public Texture2D cursorOpen; Vector2 cursorHotspot; }

@@ -107,7 +107,18 @@ public class LavaRising : MonoBehaviourPun
     void Awake() => ALL_LAVA.Add(this);
     void OnDestroy() => ALL_LAVA.Remove(this);
 }
-public class Campfire : MonoBehaviour { [PunRPC] void Light_Rpc() {} }
+public class Campfire : MonoBehaviour
+{
+    bool lit;
+    // The local character lights a campfire on reaching it (within 2 units).
+    void Update()
+    {
+        if (lit || Character.localCharacter == null || Vector3.Distance(Character.localCharacter.transform.position, transform.position) > 2f) return;
+        lit = true;
+        Light_Rpc();
+    }
+    [PunRPC, System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] void Light_Rpc() {}
+}
 public class Breakable : MonoBehaviour { bool alreadyBroke; List<GameObject> instantiateOnBreak = new List<GameObject>(); List<Transform> instantiatePoints = new List<Transform>(); public void Break() => alreadyBroke = true; }
 public class Antlion : MonoBehaviour
 {

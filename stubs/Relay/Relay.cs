@@ -358,9 +358,10 @@ namespace Relay
             Send(c, "lobby_joined", new JObject { ["lobbyCode"] = code });
             Log($"[{c.Id}] {c.Kind} {c.Name ?? c.Token} joined lobby {code}");
 
+            // A joining observer waits for this too before it loads the lobby's level.
+            if (lobby.CurrentLevel >= 0) Send(c, "load_level", LoadLevelPacket(lobby));
             if (c.Kind == Kind.Player)
             {
-                if (lobby.CurrentLevel >= 0) Send(c, "load_level", LoadLevelPacket(lobby));
                 SendSpawnData(new[] { c }, lobby, lobby.SpawnData.Values.ToList());
                 if (c.Customization != null) ToObservers(code, "player_customization", c.Customization);
             }
@@ -454,8 +455,8 @@ namespace Relay
                     foreach (var p in Members(lobby.Code, p => p.Kind == Kind.Player)) p.FinishedRemainingTime = null;
                     var packet = LoadLevelPacket(lobby);
                     packet["LevelIndex"] = level;
-                    // Players load; the sending observer already knows, other observers follow.
-                    ToAll(lobby.Code, "load_level", packet, except: c);
+                    // Players load; observers, the sending one too, follow (a freeze disables their inputs as well).
+                    ToAll(lobby.Code, "load_level", packet);
                     if (lobby.TimeLimit > 0) ToAll(lobby.Code, "lobby_time_remaining", new JObject { ["LobbyCode"] = lobby.Code, ["RemainingTime"] = lobby.TimeLimit });
                     Log($"lobby {lobby.Code} load_level {level} freeze={lobby.Freeze} limit={lobby.PlayerLimit} time={lobby.TimeLimit}");
                     break;

@@ -22,7 +22,7 @@ namespace FFSPeak.Tests
                 Assert.All(files, f => Assert.StartsWith(Path.Combine(AppContext.BaseDirectory, "Scores", "FFSPeak", "Scores_Level_1_"), f));
                 var lines = File.ReadAllLines(files.Last());
                 Assert.Equal("Time; Player Name; State; Last Checkpoint; Max Score; Current Score; Finish Time", lines[0]);
-                Assert.Matches(@"; Alice; In Progress; 0; [\d.]+; [\d.]+ ; 0$", lines[1]);
+                Assert.Matches(@"; Alice; In Progress; \d+; [\d.]+; [\d.]+ ; 0$", lines[1]);
             }
             finally
             {

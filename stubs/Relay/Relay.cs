@@ -358,9 +358,10 @@ namespace Relay
             Send(c, "lobby_joined", new JObject { ["lobbyCode"] = code });
             Log($"[{c.Id}] {c.Kind} {c.Name ?? c.Token} joined lobby {code}");
 
+            // A joining observer waits for the lobby's load_level as well (LobbyManagerUI.OnJoinClicked).
+            if (c.Kind != Kind.Unregistered && lobby.CurrentLevel >= 0) Send(c, "load_level", LoadLevelPacket(lobby));
             if (c.Kind == Kind.Player)
             {
-                if (lobby.CurrentLevel >= 0) Send(c, "load_level", LoadLevelPacket(lobby));
                 SendSpawnData(new[] { c }, lobby, lobby.SpawnData.Values.ToList());
                 if (c.Customization != null) ToObservers(code, "player_customization", c.Customization);
             }

@@ -35,6 +35,7 @@ public class Character : MonoBehaviourPun
     void Awake()
     {
         data = GetComponent<CharacterData>();
+        input = GetComponent<CharacterInput>();
         refs = new CharacterRefs
         {
             view = GetComponent<PhotonView>(), ragdoll = GetComponent<CharacterRagdoll>(), afflictions = GetComponent<CharacterAfflictions>(),

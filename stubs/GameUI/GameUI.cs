@@ -31,7 +31,16 @@ public class BarAffliction : MonoBehaviour { public bool isPetrify; public Chara
 public class UIPlayerNames : MonoBehaviour { public PlayerName[] playerNameText; }
 public class PlayerName : MonoBehaviour { public TextMeshProUGUI text; }
 public class IsLookedAt : MonoBehaviour { int index; public float visibleDistance, visibleAngle; }
-public class PauseMenuHandler : MonoBehaviour { void Update() {} }
+// Escape opens and closes the pause menu, its first child.
+public class PauseMenuHandler : MonoBehaviour
+{
+    void Update()
+    {
+        if (!Input.GetKeyDown(KeyCode.Escape) || transform.childCount == 0) return;
+        var menu = transform.GetChild(0).gameObject;
+        menu.SetActive(!menu.activeSelf);
+    }
+}
 public class PauseMenuControlsPage : MonoBehaviour { public UnityEngine.UI.Button backButton; void OnEnable() {} }
 public class CursorAnimation : MonoBehaviour { public Texture2D cursorOpen; Vector2 cursorHotspot; }
 public class CursorHandler : Zorro.Core.Singleton<CursorHandler> { public bool isMenuScene; }

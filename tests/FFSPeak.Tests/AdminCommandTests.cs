@@ -1,7 +1,12 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Logging;
 using FFSPeak.UI.AdminCommand;
+using FFSPeak.UI.AdminConsole;
+using UnityEngine;
+using UnityEngine.UIElements;
 using Xunit;
 
 namespace FFSPeak.Tests
@@ -47,6 +52,30 @@ namespace FFSPeak.Tests
             button.OnButtonPressed();
             Assert.True(manager.PlayersFrozen);
             Assert.Equal("Unfreeze players", button.GetButtonText());
+        }
+
+        // The console starts hidden, Toggle shows and hides it, and it keeps only its most recent lines.
+        [Fact]
+        public void AdminConsoleStartsHiddenTogglesAndKeepsItsLastLines()
+        {
+            Plugin.Logger ??= new ManualLogSource("test");
+            typeof(Plugin).GetProperty(nameof(Plugin.FfsPeakAssets)).SetValue(null, AssetBundle.LoadFromFile(Path.Combine(AppContext.BaseDirectory, "ffspeak_assets.bundle")));
+            var console = new GameObject("AdminConsoleUI").AddComponent<AdminConsoleUI>();
+            var document = console.GetComponent<UIDocument>();
+            try
+            {
+                Assert.Equal(DisplayStyle.None, document.rootVisualElement.style.display.value);
+                console.Toggle();
+                Assert.Equal(DisplayStyle.Flex, document.rootVisualElement.style.display.value);
+                console.Toggle();
+                Assert.Equal(DisplayStyle.None, document.rootVisualElement.style.display.value);
+
+                for (int i = 0; i < 60; i++) console.AddMessage("line " + i);
+                string text = document.rootVisualElement.Q<TextField>("Message").value;
+                Assert.StartsWith("line 11\n", text);
+                Assert.EndsWith("line 59\n", text);
+            }
+            finally { UnityEngine.Object.Destroy(console.gameObject); }
         }
     }
 }

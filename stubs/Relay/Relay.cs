@@ -358,8 +358,8 @@ namespace Relay
             Send(c, "lobby_joined", new JObject { ["lobbyCode"] = code });
             Log($"[{c.Id}] {c.Kind} {c.Name ?? c.Token} joined lobby {code}");
 
-            // A joining observer waits for this too before it loads the lobby's level.
-            if (lobby.CurrentLevel >= 0) Send(c, "load_level", LoadLevelPacket(lobby));
+            // A joining observer waits for the lobby's load_level as well (LobbyManagerUI.OnJoinClicked).
+            if (c.Kind != Kind.Unregistered && lobby.CurrentLevel >= 0) Send(c, "load_level", LoadLevelPacket(lobby));
             if (c.Kind == Kind.Player)
             {
                 SendSpawnData(new[] { c }, lobby, lobby.SpawnData.Values.ToList());

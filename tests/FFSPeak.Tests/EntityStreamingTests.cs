@@ -1,4 +1,7 @@
 using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
@@ -29,6 +32,43 @@ namespace FFSPeak.Tests
             var xs = Regex.Matches(observer, @"\[host\] a tornado is at \(([\d.]+), 50\.00, 0\.00\)").Select(m => float.Parse(m.Groups[1].Value)).ToList();
             Assert.True(xs.Count >= 2, observer);
             Assert.True(xs.Last() > xs.First() && xs.First() > 5f);
+        }
+
+        // Job 2 (resume after reconnect): the relay goes down while the player climbs and comes back; the player
+        // reconnects on its own and resumes with its last state, so an observer that joins afterwards rebuilds it at once.
+        [Fact]
+        public void PlayerResumesAfterTheRelayRestartsAndALateObserverRebuildsIt()
+        {
+            const int port = 4822;
+            var relay = Relay(port);
+            var player = HostRun.StartAsync($"--name Alice -player -port {port} --seconds 18 --airport-seconds 3");
+            Thread.Sleep(7000);
+            relay.Kill();
+            relay.WaitForExit();
+            relay = Relay(port);
+            try
+            {
+                Thread.Sleep(4000);
+                var (observer, _) = HostRun.Start($"--name Watcher -observer --observer-key {HostRun.ObserverKey} -port {port} --seconds 7 --airport-seconds 3");
+                string playerOutput = player.Result.Output;
+                Assert.Contains("Reconnect attempt 1", playerOutput);
+                Assert.Equal(2, Regex.Matches(playerOutput, "resuming as player Alice").Count);
+                Assert.Contains("Received initial state: 1 states, 1 customizations", observer);
+                Assert.Contains("Spawned remote player: Alice", observer);
+            }
+            finally { relay.Kill(); }
+        }
+
+        static Process Relay(int port)
+        {
+            var dir = new DirectoryInfo(AppContext.BaseDirectory);
+            while (!Directory.Exists(Path.Combine(dir.FullName, "src", "Protocol", "Protobuf"))) dir = dir.Parent;
+            var relay = Process.Start(new ProcessStartInfo("dotnet",
+                $"\"{Path.Combine(AppContext.BaseDirectory, "Relay.dll")}\" --port {port} --observer-key {HostRun.ObserverKey} --proto \"{Path.Combine(dir.FullName, "src", "Protocol", "Protobuf")}\"")
+            { RedirectStandardOutput = true, WorkingDirectory = AppContext.BaseDirectory });
+            relay.StandardOutput.ReadLine(); // the schema line
+            relay.StandardOutput.ReadLine(); // listening
+            return relay;
         }
 
         static readonly Type Mapper = typeof(Plugin).Assembly.GetType("FFSPeak.Network.EntityStateMapper");

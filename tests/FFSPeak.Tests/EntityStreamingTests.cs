@@ -14,10 +14,12 @@ using Google.Protobuf;
 using Newtonsoft.Json;
 using UnityEngine;
 using Xunit;
+using Object = UnityEngine.Object;
 using ProtoMobStateDTO = FFSPeak.Protocol.Protobuf.MobStateDTO;
 
 namespace FFSPeak.Tests
 {
+    [Collection("In-process engine")] // the engine stand-in's object list is not shared across threads
     public class EntityStreamingTests
     {
         // Job 2: a tornado drifts through the player's level; the observer follows the player from its player list
@@ -106,6 +108,52 @@ namespace FFSPeak.Tests
             GhostBalls = new[] { new GhostBallSyncEntry { ViewId = 21, Position = new Vector3(6, 6, 6), Rotation = Q(8), BodyRotation = Q(9), ReadyToExplode = true,
                 HasTarget = true, BurnHealth = 3f, TickUntilDespawn = 8f, AuraPlaying = true, FlameDiePlaying = true } },
         };
+
+        static object Make(string type) => Activator.CreateInstance(typeof(Plugin).Assembly.GetType(type), true);
+        static object Call(object target, string method, params object[] args) => target.GetType().GetMethod(method).Invoke(target, args);
+
+        // The player's tornado is reported when it appears and when it moves past the threshold, and once as removed
+        // after it is destroyed.
+        [Fact]
+        public void TornadoSenderReportsNewMovedAndDestroyedTornadoes()
+        {
+            var sender = Make("FFSPeak.PlayerState.Entities.TornadoesSender");
+            var go = new GameObject("Tornado", typeof(Photon.Pun.PhotonView), typeof(Tornado));
+            go.GetComponent<Photon.Pun.PhotonView>().ViewID = 4242;
+            typeof(Tornado).GetField("view", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(go.GetComponent<Tornado>(), go.GetComponent<Photon.Pun.PhotonView>());
+            Singleton<FFSPeak.PlayerState.TornadoTracker>.Instance.Register(go.GetComponent<Tornado>());
+            TornadoSyncEntry[] Tick() { Call(sender, "Tick"); var dto = new EntityStateDTO(); Call(sender, "PopulateDTO", dto); return dto.Tornadoes?.Where(t => t.ViewId == 4242).ToArray(); }
+
+            Assert.True(Tick().Single() is { Removed: false, Scale: 1f });
+            go.transform.position += new Vector3(0.005f, 0, 0);
+            Assert.Null(Tick());
+            go.transform.position += Vector3.up;
+            Assert.True(Tick().Single() is { Removed: false } moved && moved.Position.y == 1f);
+            Object.Destroy(go);
+            Assert.True(Tick().Single() is { Removed: true });
+            Assert.Null(Tick());
+        }
+
+        // On the observer a tornado shrunk to nothing or removed goes back to the pool, and the next one reuses it.
+        [Fact]
+        public void TornadoReceiverReleasesDeadTornadoesAndReusesThem()
+        {
+            var prefab = new GameObject("Tornado", typeof(Photon.Pun.PhotonView), typeof(Tornado));
+            prefab.SetActive(false);
+            ((Photon.Pun.DefaultPool)Photon.Pun.PhotonNetwork.PrefabPool).ResourceCache["Tornado"] = prefab;
+            var receiver = Make("FFSPeak.RemotePlayers.Entities.TornadoesReceiver");
+            Tornado Apply(TornadoSyncEntry entry)
+            {
+                Call(receiver, "Apply", new EntityStateDTO { Tornadoes = new[] { entry } }, "Alice");
+                return Object.FindObjectsByType<Tornado>(FindObjectsInactive.Include, FindObjectsSortMode.None).SingleOrDefault(t => t.gameObject.activeInHierarchy);
+            }
+
+            var first = Apply(new TornadoSyncEntry { ViewId = 7, Position = new Vector3(1, 2, 3), Scale = 2f });
+            Assert.True(first != null && first.transform.position == new Vector3(1, 2, 3) && !first.enabled);
+            Assert.Null(Apply(new TornadoSyncEntry { ViewId = 7, Position = new Vector3(1, 2, 3), Scale = 0.005f }));
+            Assert.Same(first, Apply(new TornadoSyncEntry { ViewId = 8, Position = new Vector3(4, 5, 6), Scale = 1f }));
+            Assert.Null(Apply(new TornadoSyncEntry { ViewId = 8, Removed = true }));
+        }
 
         // Every kind of entity comes back from the protobuf batch as it was captured.
         [Fact]

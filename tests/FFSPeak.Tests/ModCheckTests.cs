@@ -7,6 +7,7 @@ using Xunit;
 
 namespace FFSPeak.Tests
 {
+    [Collection("In-process engine")]
     public class ModCheckTests
     {
         // Job 1: a player starts with a plug-in that is not on the allowlist: the Harmony patches are applied, the

@@ -22,18 +22,21 @@ namespace FFSPeak.Tests
     [Collection("In-process engine")] // the engine stand-in's object list is not shared across threads
     public class EntityStreamingTests
     {
-        // Job 2: a tornado drifts through the player's level; the observer follows the player from its player list
-        // and rebuilds the tornado where the player's is, moving with it.
+        // Job 2: a tornado drifts and a scorpion walks through the player's level; the observer follows the player from
+        // its player list and rebuilds both where the player's are, moving with them.
         [Fact]
-        public void ObserverFollowingThePlayerRebuildsItsTornado()
+        public void ObserverFollowingThePlayerRebuildsItsTornadoAndMob()
         {
             var (observer, player) = HostRun.Duo(4820, "--seconds 20 --airport-seconds 4 --at 12 click PlayersList/Name",
-                "--seconds 17 --airport-seconds 3 --tornado 5,50,0");
+                "--seconds 17 --airport-seconds 3 --tornado 5,50,0 --mob 2,30,0");
             Assert.Contains("Successfully registered as player: Alice", player);
             Assert.Contains("Selected player changed: Alice", observer);
             var xs = Regex.Matches(observer, @"\[host\] a tornado is at \(([\d.]+), 50\.00, 0\.00\)").Select(m => float.Parse(m.Groups[1].Value)).ToList();
             Assert.True(xs.Count >= 2, observer);
             Assert.True(xs.Last() > xs.First() && xs.First() > 5f);
+            var zs = Regex.Matches(observer, @"\[host\] a Scorpion is at \(2\.00, 30\.00, ([\d.]+)\)").Select(m => float.Parse(m.Groups[1].Value)).ToList();
+            Assert.True(zs.Count >= 2, observer);
+            Assert.True(zs.Last() > zs.First());
         }
 
         // Job 2 (resume after reconnect): the relay goes down while the player climbs and comes back; the player

@@ -158,6 +158,40 @@ namespace FFSPeak.Tests
             Assert.Null(Apply(new TornadoSyncEntry { ViewId = 8, Removed = true }));
         }
 
+        // Mobs have no remove record: a mob gone from the player's mob manager is sent once more as inactive, through the
+        // batch, and the observer puts its pooled copy away.
+        [Fact]
+        public void VanishedMobIsSentInactiveAndTheObserverReleasesItsCopy()
+        {
+            var prefab = new GameObject("Beetle", typeof(Photon.Pun.PhotonView), typeof(Mob));
+            prefab.GetComponent<Mob>().visuals = new GameObject("Visuals");
+            prefab.GetComponent<Mob>().visuals.transform.SetParent(prefab.transform);
+            prefab.SetActive(false);
+            ((Photon.Pun.DefaultPool)Photon.Pun.PhotonNetwork.PrefabPool).ResourceCache["Beetle"] = prefab;
+            MobManager.instance = new GameObject("MobManager").AddComponent<MobManager>();
+            var mob = Photon.Pun.PhotonNetwork.Instantiate("Beetle", new Vector3(1, 2, 3), Quaternion.identity).GetComponent<Mob>();
+            MobManager.instance.mobs.Add(mob);
+            var sender = Make("FFSPeak.PlayerState.Entities.MobsSender");
+            var receiverType = typeof(Plugin).Assembly.GetType("FFSPeak.RemotePlayers.Entities.MobsReceiver");
+            var receiver = typeof(Singleton<>).MakeGenericType(receiverType).GetProperty("Instance").GetValue(null);
+            Mob Send()
+            {
+                Call(sender, "Tick");
+                var dto = new EntityStateDTO();
+                Call(sender, "PopulateDTO", dto);
+                Call(receiver, "Apply", ThroughTheWire(dto), "Alice");
+                return Object.FindObjectsByType<Mob>(FindObjectsInactive.Include, FindObjectsSortMode.None).SingleOrDefault(m => m.name == "Beetle" && m.gameObject.activeInHierarchy);
+            }
+            try
+            {
+                var copy = Send();
+                Assert.True(copy != null && copy.transform.position == new Vector3(1, 2, 3) && !copy.enabled);
+                MobManager.instance.mobs.Remove(mob);
+                Assert.Null(Send());
+            }
+            finally { MobManager.instance = null; }
+        }
+
         // Every kind of entity comes back from the protobuf batch as it was captured.
         [Fact]
         public void EntityBatchRoundTripKeepsEveryKind()

@@ -20,7 +20,7 @@ namespace FFSPeak.Network
         /// <summary>
         /// Store as int keys (enum values) and DTO values (serializable)
         /// </summary>
-        public Dictionary<int, DataEntryValueDTO> Data { get; set; }
+        public Dictionary<int, DataEntryValueDTO> Data;
         
         /// <summary>
         /// Starts with an empty dictionary so a freshly created wrapper never has null Data.

@@ -1,10 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
 using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Threading;
 using BepInEx.Logging;
 using FFSPeak.Network;
 using EntityStateBatch = FFSPeak.Protocol.Protobuf.EntityStateBatch;
@@ -12,6 +13,7 @@ using EntityObject = FFSPeak.Protocol.Protobuf.EntityObject;
 using EntityValue = FFSPeak.Protocol.Protobuf.EntityValue;
 using Google.Protobuf;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using UnityEngine;
 using Xunit;
 using Object = UnityEngine.Object;
@@ -264,6 +266,22 @@ namespace FFSPeak.Tests
                 var field = typeof(EntityStateDTO).GetField(name);
                 Assert.Equal(Json(field.GetValue(sent)), Json(field.GetValue(back)));
             }
+        }
+
+        // An item_change goes out with the client's JSON settings and is read back with the observer's plain
+        // ToObject: the item's place and its instance data (uses left, fuel...) both arrive.
+        [Fact]
+        public void ItemChangeKeepsItsInstanceDataOverTheWire()
+        {
+            var sent = new ItemChangeDTO
+            {
+                PlayerName = "Alice", ItemViewId = 42, PrefabName = "Rope", Position = new Vector3(1, 2, 3), Action = ItemChangeDTO.Reason.PickedUp,
+                InstanceData = new ItemInstanceDataWrapper(new Dictionary<int, DataEntryValueDTO> { [2] = new DataEntryValueDTO(1, 3), [4] = new DataEntryValueDTO(4, 0.5f) })
+            };
+            var back = JToken.Parse(JsonConvert.SerializeObject(sent, WebSocketClient.jsonSettings)).ToObject<ItemChangeDTO>();
+            Assert.Equal((42, "Rope", new Vector3(1, 2, 3)), (back.ItemViewId, back.PrefabName, back.Position));
+            Assert.Equal(3, back.InstanceData.Data[2].Value);
+            Assert.Equal(0.5f, back.InstanceData.Data[4].Value);
         }
     }
 }

@@ -42,6 +42,16 @@ namespace ItemSpawnSync
 
         void OnDestroy() { if (ReferenceEquals(Instance, this)) Instance = null; }
 
+        // The save shortcut writes the current level's spawners to config/ItemSpawnSync/<level>_<time>.json.
+        void Update()
+        {
+            string scene = SceneManager.GetActiveScene().name;
+            if (!SaveDataKey.IsDown() || !scene.StartsWith("Level_")) return;
+            var data = new MapSpawnerData();
+            data.Fields["Level"] = scene;
+            SaveSpawnData(data, Path.Combine(Paths.ConfigPath, "ItemSpawnSync", $"{scene}_{DateTime.Now:yyyyMMddHHmmss}.json"));
+        }
+
         public MapSpawnerData LoadSpawnDataFromFile(string path) => JsonConvert.DeserializeObject<MapSpawnerData>(File.ReadAllText(path));
 
         public void LoadSpawnDataInCurrentLevel(MapSpawnerData data, bool flag)

@@ -167,10 +167,11 @@ namespace Relay
                 case "spawn_data_ack":
                     foreach (var level in obj?["Levels"] as JArray ?? new JArray())
                     {
-                        Lobby lobby;
-                        lock (gate) lobbies.TryGetValue(c.Lobby, out lobby);
-                        string expected = lobby != null && lobby.SpawnData.TryGetValue((string)level["LevelName"] ?? "", out var stored) ? (string)stored["Hash"] : null;
-                        Log($"[{c.Id}] {c.Name} spawn data ack {level["LevelName"]}: {(expected == (string)level["ReceivedHash"] ? "hash matches" : "hash differs")}");
+                        // Players ack their lobby's data; an uploading observer may sit in another lobby.
+                        List<Lobby> stores;
+                        lock (gate) stores = lobbies.Values.Where(l => l.Code == c.Lobby || c.Kind == Kind.Observer).ToList();
+                        bool matches = stores.Any(l => l.SpawnData.TryGetValue((string)level["LevelName"] ?? "", out var stored) && (string)stored["Hash"] == (string)level["ReceivedHash"]);
+                        Log($"[{c.Id}] {c.Name} spawn data ack {level["LevelName"]}: {(matches ? "hash matches" : "hash differs")}");
                     }
                     break;
 

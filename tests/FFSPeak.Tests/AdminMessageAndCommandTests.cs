@@ -1,0 +1,34 @@
+using System.Linq;
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace FFSPeak.Tests
+{
+    public class AdminMessageAndCommandTests
+    {
+        // Job 8: the observer's message panel sends a message that the relay hands to the player, who shows it.
+        [Fact]
+        public void ObserverMessageIsShownOnThePlayer()
+        {
+            var (observer, player) = HostRun.Duo(4950,
+                "--seconds 16 --airport-seconds 4 --at 10 press F3 --at 11 set Message=Hello --at 12 click SendMessage",
+                "--seconds 14 --airport-seconds 3");
+            Assert.Contains("[host] click SendMessage", observer);
+            Assert.Contains("[host] on screen: Hello", player);
+        }
+
+        // Job 9: from the administration panel the observer teleports the player and disables its inputs; the
+        // player runs both commands and the observer sees it at the new height.
+        [Fact]
+        public void AdministrationPanelTeleportsThePlayerAndDisablesItsInputs()
+        {
+            var (observer, player) = HostRun.Duo(4951,
+                "--seconds 16 --airport-seconds 4 --at 10 press F2 --at 11 set Player=Alice --at 11.5 set TeleportPosition/Y=50 --at 12 click Teleport --at 13 click DisableInputs",
+                "--seconds 15 --airport-seconds 3");
+            Assert.Contains("WarpPlayer called for Character(Clone) to position (0.00, 50.00, 0.00)", player);
+            Assert.Contains("[host] on screen: FFS Peak : INPUTS DISABLED", player);
+            var heights = Regex.Matches(observer, @"\[host\] Alice is at \(0\.00, ([\d.]+), 0\.00\)").Select(m => float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
+            Assert.Contains(heights, h => h >= 50f);
+        }
+    }
+}

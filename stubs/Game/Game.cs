@@ -12,7 +12,14 @@ public class Character : MonoBehaviourPun
     public static Character localCharacter;
     public CharacterRefs refs = new CharacterRefs();
     public CharacterData data;
-    public Player player;
+    Player playerRef;
+    // The player whose view has the same owner as this character's.
+    public Player player
+    {
+        get => playerRef != null || photonView?.Owner == null ? playerRef
+            : playerRef = System.Linq.Enumerable.FirstOrDefault(FindObjectsByType<Player>(FindObjectsInactive.Include, FindObjectsSortMode.None), p => p.photonView.Owner == photonView.Owner);
+        set => playerRef = value;
+    }
     public CharacterInput input;
     public string characterName;
     public bool isBot, warping;
@@ -103,10 +110,12 @@ public class CharacterItems : MonoBehaviourPun
     public Action onSlotEquipped;
     public float minThrowForce, maxThrowForce, throwChargeLevel;
     public bool isChargingThrow;
+    void Awake() => character = GetComponent<Character>();
     public Item Equip(Item item) { var prev = character != null && character.data != null ? character.data.currentItem : null; if (character != null && character.data != null) character.data.currentItem = item; return prev; }
-    public void UnAttachEquippedItem() {}
+    public void UnAttachEquippedItem() { if (character != null && character.data != null) character.data.currentItem = null; }
     public void UnAttachItem() {}
-    public void OnPickupAccepted(byte slotID) {}
+    // The accepted item goes from its slot into the hand.
+    public void OnPickupAccepted(byte slotID) { currentSelectedSlot = Optionable<byte>.Some(slotID); Equip(character.player.GetItemSlot(slotID).prefab); onSlotEquipped?.Invoke(); }
     void HammerClimbingSpike(RaycastHit hit) {}
 }
 public class CharacterMovement : MonoBehaviourPun {}
@@ -161,9 +170,10 @@ public class Player : MonoBehaviourPun
     public ItemSlot[] itemSlots = new ItemSlot[0];
     public BackpackSlot backpackSlot = new BackpackSlot();
     public Action<ItemSlot[]> itemsChangedAction;
+    void Awake() => itemSlots = new[] { new ItemSlot(), new ItemSlot(), new ItemSlot() };
     public ItemSlot GetItemSlot(byte slotID) => slotID < itemSlots.Length ? itemSlots[slotID] : null;
     public void EmptySlot(Optionable<byte> slot) { if (slot.IsSome) GetItemSlot(slot.Value)?.EmptyOut(); }
-    public static void LeaveCurrentGame() {}
+    public static void LeaveCurrentGame() => UnityEngine.SceneManagement.SceneManager.LoadScene("Airport"); // the game goes back to the airport
 }
 public class PlayerHandler {}
 public class PersistentPlayerData { public CharacterCustomizationData customizationData = new CharacterCustomizationData(); }

@@ -1,6 +1,7 @@
 // Host stand-in: the game's item, slot, item-data and item-action types, written from this plug-in's calls; not the game's code.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using UnityEngine;
 using Photon.Pun;
 using Zorro.Core;
@@ -30,9 +31,17 @@ public class Item : MonoBehaviourPun
         if (!(data.data.TryGetValue(key, out var v) && v is T t)) data.data[key] = t = new T();
         return t;
     }
-    void RequestPickup(PhotonView characterView) {}
-    void RPC_SetThrownData(int characterID, float thrownAmount) {}
-    void SetItemInstanceDataRPC(ItemInstanceData instanceData) => data = instanceData;
+    // Offline this instance is the master and accepts the request: the item takes the character's first empty slot.
+    [PunRPC] void RequestPickup(PhotonView characterView)
+    {
+        var character = characterView.GetComponent<Character>();
+        int slot = Array.FindIndex(character.player.itemSlots, s => s.IsEmpty());
+        if (slot < 0) return;
+        character.player.itemSlots[slot].SetItem(this, data);
+        character.refs.items.OnPickupAccepted((byte)slot);
+    }
+    [PunRPC] void RPC_SetThrownData(int characterID, float thrownAmount) {}
+    [PunRPC] void SetItemInstanceDataRPC(ItemInstanceData instanceData) => data = instanceData;
     void SetState(ItemState state, Character character) { itemState = state; holderCharacter = character; OnStateChange?.Invoke(state); }
     void SetColliders(bool enabled, bool isTrigger, bool force) {}
     void Move(Vector3 position, Quaternion rotation) { transform.position = position; transform.rotation = rotation; }
@@ -58,13 +67,18 @@ public class DataEntryValue
 public enum ItemState { Ground, Held, InBackpack }
 public class ItemDatabase
 {
-    static readonly Dictionary<ushort, Item> items = new Dictionary<ushort, Item>();
+    internal static readonly Dictionary<ushort, Item> items = new Dictionary<ushort, Item>();
     public static bool TryGetItem(ushort id, out Item item) => items.TryGetValue(id, out item);
+    public static void Add(Item prefab) => items[(ushort)items.Count] = prefab; // the game's item prefabs, as the host loads them
 }
 public class LootData
 {
     public static Dictionary<string, Dictionary<ushort, int>> AllSpawnWeightData;
-    public static void PopulateLootData() => AllSpawnWeightData ??= new Dictionary<string, Dictionary<ushort, int>>();
+    // One spawn pool holding every item of the database, each with the same weight.
+    public static void PopulateLootData() => AllSpawnWeightData ??= new Dictionary<string, Dictionary<ushort, int>>
+    {
+        ["All"] = ItemDatabase.items.Keys.ToDictionary(id => id, id => 1)
+    };
 }
 public class ItemActionBase : MonoBehaviourPun { protected Item item; public virtual void RunAction() {} }
 public class Action_RaycastSpawnSomething : ItemActionBase

@@ -30,5 +30,32 @@ namespace FFSPeak.Tests
             var heights = Regex.Matches(observer, @"\[host\] Alice is at \(0\.00, ([\d.]+), 0\.00\)").Select(m => float.Parse(m.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
             Assert.Contains(heights, h => h >= 50f);
         }
+
+        // Job 9 (kick): the administration panel kicks the player, who leaves the level for the airport.
+        [Fact]
+        public void KickedPlayerLeavesTheLevelForTheAirport()
+        {
+            var (observer, player) = HostRun.Duo(4952,
+                "--seconds 16 --airport-seconds 4 --at 10 press F2 --at 11 set Player=Alice --at 12 click Kick",
+                "--seconds 15 --airport-seconds 3");
+            Assert.Contains("Sent admin_player_command: kick for player Alice", observer);
+            int kicked = player.IndexOf("Returning to airport...");
+            Assert.True(kicked >= 0, player);
+            Assert.Contains("Unloaded scene : [Level_1]", player.Substring(kicked));
+            Assert.Contains("Loaded scene : [Airport]", player.Substring(kicked));
+        }
+
+        // Job 9 (spawn item): the administration panel spawns a lantern at the player, whose copy the observer
+        // places where the player's lies.
+        [Fact]
+        public void SpawnedItemReachesTheObserver()
+        {
+            var (observer, player) = HostRun.Duo(4953,
+                "--seconds 17 --airport-seconds 4 --at 10 press F2 --at 11 set Player=Alice --at 11.5 set Item=Lantern --at 12 click SpawnItem",
+                "--seconds 16 --airport-seconds 3");
+            var spawned = Regex.Match(player, @"\[host\] a Lantern is at \(.*\)");
+            Assert.True(spawned.Success, player);
+            Assert.Contains(spawned.Value, observer);
+        }
     }
 }

@@ -14,6 +14,14 @@ namespace FFSPeak.Tests
             Assert.Contains("[host] on screen: Alice joined Level_1", observer);
             Assert.Contains("[host] on screen: Alice reached campfire 1", observer);
         }
+
+        // Job 7 (deaths): the game reports Alice dead; the observer's event feed shows it.
+        [Fact]
+        public void ObserverFeedShowsPlayerDeath()
+        {
+            var (observer, _) = HostRun.Duo(4412, "--seconds 14 --airport-seconds 4", "--seconds 12 --airport-seconds 3 --at 9 character died");
+            Assert.Contains("[host] on screen: Alice died", observer);
+        }
     }
 }
 

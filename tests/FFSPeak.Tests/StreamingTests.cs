@@ -19,5 +19,29 @@ namespace FFSPeak.Tests
             Assert.True(heights.Count >= 2, observer);
             Assert.True(heights.Last() > heights.First());
         }
+
+        // Job 2 (items): the player picks up a spawned lantern and drops it higher up; the observer shows it in
+        // Alice's hand and then where she dropped it.
+        [Fact]
+        public void PickupAndDropReachTheObserver()
+        {
+            var (observer, player) = HostRun.Duo(4830,
+                "--seconds 22 --airport-seconds 4 --at 10 press F2 --at 11 set Player=Alice --at 11.5 set Item=Lantern --at 12 click SpawnItem",
+                "--seconds 21 --airport-seconds 3 --at 13 pickup Lantern --at 17 drop Lantern");
+            int held = observer.LastIndexOf("[host] Alice holds a Lantern");
+            Assert.True(held >= 0, observer);
+            string dropped = Regex.Matches(player, @"\[host\] a Lantern is at \(.*\)").Last().Value;
+            Assert.Contains(dropped, observer.Substring(held));
+        }
+
+        // Job 2 (ropes): the rope the player places hangs at the same spot on the observer.
+        [Fact]
+        public void PlacedRopeReachesTheObserver()
+        {
+            var (observer, player) = HostRun.Duo(4831, "--seconds 17 --airport-seconds 4", "--seconds 16 --airport-seconds 3 --at 11 rope 5");
+            var placed = Regex.Match(player, @"\[host\] a rope is at \(.*\)");
+            Assert.True(placed.Success, player);
+            Assert.Contains(placed.Value, observer);
+        }
     }
 }

@@ -31,6 +31,7 @@ public class InputManager : Singleton<InputManager>
     public static bool InputsEnabled = true;
     public static bool PlayersInputsEnabled = true;
     public static bool ShouldBeInvincible = false;
+    private Coroutine invincibilityCoroutine;
     /// <summary>
     /// Tells the next qualifying FixedUpdate to capture body part positions before it starts
     /// holding them.
@@ -74,7 +75,8 @@ public class InputManager : Singleton<InputManager>
         if (Plugin.IsPlayer)
         {
             ShouldBeInvincible = true;
-            StartCoroutine(EnableInvincibility());
+            if (invincibilityCoroutine != null) StopCoroutine(invincibilityCoroutine);
+            invincibilityCoroutine = StartCoroutine(EnableInvincibility());
         }
 
         InputDisabledUI.Instance.Show();
@@ -96,12 +98,13 @@ public class InputManager : Singleton<InputManager>
         if (enabled)
         {
             ShouldBeInvincible = true;
-            StartCoroutine(EnableInvincibility());
+            if (invincibilityCoroutine != null) StopCoroutine(invincibilityCoroutine);
+            invincibilityCoroutine = StartCoroutine(EnableInvincibility());
         }
         else
         {
             ShouldBeInvincible = false;
-            StopCoroutine(EnableInvincibility());
+            if (invincibilityCoroutine != null) StopCoroutine(invincibilityCoroutine);
         }
     }
 
@@ -112,7 +115,7 @@ public class InputManager : Singleton<InputManager>
         // Clearing this flag is what stops the per-frame affliction refresh in Update.
         ShouldBeInvincible = false;
 
-        StopCoroutine(EnableInvincibility());
+        if (invincibilityCoroutine != null) StopCoroutine(invincibilityCoroutine);
 
         InputDisabledUI.Instance.Hide();
         Plugin.Logger.LogMessage("Inputs Enabled");

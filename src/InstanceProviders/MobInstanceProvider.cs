@@ -89,7 +89,7 @@ internal sealed class MobInstanceProvider : IInstanceProvider<Mob>
 
         if (instance == null)
         {
-            var go = PhotonNetwork.InstantiateItemRoom(prefabName, position, rotation, true);
+            var go = PhotonNetwork.PrefabPool.Instantiate(prefabName, position, rotation);
             if (go == null) return null;
 
             instance = go.GetComponent<Mob>();

@@ -29,7 +29,8 @@ internal sealed class TornadoInstanceProvider : PooledInstanceProvider<Tornado>
     public override int GetViewId(Tornado instance) =>
         ViewField?.GetValue(instance) is PhotonView view ? view.ViewID : 0;
 
-    public override bool IsOwned(Tornado instance) => instance != null;
+    public override bool IsOwned(Tornado instance) =>
+        instance != null && instance.GetComponent<PhotonView>() is PhotonView view && view.IsMine;
 
     protected override Tornado CreateInstance()
     {

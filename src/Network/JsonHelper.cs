@@ -36,7 +36,7 @@ namespace FFSPeak.Network
             Wrapper<T> wrapper = new Wrapper<T>();
             wrapper.items = array;
             string json = JsonUtility.ToJson(wrapper, prettyPrint);
-            json = json.Substring(10, json.Length - 11);
+            json = json.Substring(9, json.Length - 10);
             return json;
         }
     }

@@ -95,7 +95,8 @@ public class RopeSyncDTO : BaseDTO
 
     /// <summary>
     /// Takes a snapshot of a rope. Names have Unity's "(Clone)" suffix removed and are trimmed, the
-    /// pose is the anchor's transform rather than the rope's, and Timestamp is Time.fixedTime.
+    /// pose is the anchor's transform rather than the rope's (the rope's when no anchor is attached,
+    /// with a null AnchorObjectName), and Timestamp is Time.fixedTime.
     /// </summary>
     public static RopeSyncDTO FromRopeSyncData(Rope rope)
     {
@@ -106,9 +107,9 @@ public class RopeSyncDTO : BaseDTO
         var ropeDto = new RopeSyncDTO
         {
             ObjectName = rope.gameObject.name.Replace("(Clone)", "").Trim(),
-            AnchorObjectName = anchor.gameObject.name.Replace("(Clone)", "").Trim(),
-            Position = anchor.transform.position,
-            Rotation = anchor.transform.rotation,
+            AnchorObjectName = anchor?.gameObject.name.Replace("(Clone)", "").Trim(),
+            Position = anchor != null ? anchor.transform.position : rope.transform.position,
+            Rotation = anchor != null ? anchor.transform.rotation : rope.transform.rotation,
             RopeViewId = rope.photonView.ViewID,
             IsVisible = sync_data.isVisible,
             Segments = new RopeSegmentDTO[sync_data.segments?.Length ?? 0],

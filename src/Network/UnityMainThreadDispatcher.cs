@@ -138,7 +138,15 @@ public class UnityMainThreadDispatcher : Singleton<UnityMainThreadDispatcher>
         while (_criticalProcessing.Count > 0)
         {
             // Null entries are skipped instead of throwing.
-            _criticalProcessing.Dequeue()?.Invoke();
+            var criticalAction = _criticalProcessing.Dequeue();
+            try
+            {
+                criticalAction?.Invoke();
+            }
+            catch (Exception e)
+            {
+                Plugin.Logger.LogError($"UnityMainThreadDispatcher critical action threw: {e}");
+            }
         }
 
         lock (discardableQueueLock)

@@ -393,6 +393,8 @@ namespace FFSPeak.Network
                     : $"State={client.State}";
                 logger.LogError($"Connection failed: {reason}. Will retry with backoff...");
                 isConnecting = false;
+                client.Dispose();
+                client = null;
                 // A failed connect schedules the backoff retry directly rather than going through
                 // Disconnect, so OnDisconnected is not raised.
                 StartCoroutine(ReconnectCoroutine());
@@ -421,7 +423,7 @@ namespace FFSPeak.Network
         private IEnumerator ReconnectCoroutine()
         {
             reconnectAttempts++;
-            int delay = Math.Min((int)Math.Pow(2, reconnectAttempts), maxReconnectDelaySeconds);
+            int delay = (int)Math.Min(Math.Pow(2, reconnectAttempts), maxReconnectDelaySeconds);
             logger.LogMessage($"Reconnect attempt {reconnectAttempts} in {delay} seconds...");
             yield return new WaitForSeconds(delay);
             if (!isConnected && !isConnecting)
@@ -893,7 +895,7 @@ namespace FFSPeak.Network
                 {
                     UnityMainThreadDispatcher.Instance.Enqueue(() =>
                     {
-                        foreach (var handler in handlers)
+                        foreach (var handler in handlers.ToArray())
                         {
                             handler(error);
                         }
@@ -1125,6 +1127,7 @@ namespace FFSPeak.Network
             byte[] buffer = new byte[1024 * 1024]; // 1MB initial buffer
             var segment = new ArraySegment<byte>(buffer);
             var messageBuilder = new StringBuilder();
+            var utf8Decoder = Encoding.UTF8.GetDecoder();
             var binaryBuilder = new System.IO.MemoryStream();
             int chunkCount = 0;
 
@@ -1202,7 +1205,9 @@ namespace FFSPeak.Network
                     else
                     {
                         // Text message (MessageType == Text)
-                        messageBuilder.Append(Encoding.UTF8.GetString(buffer, 0, result.Count));
+                        char[] chars = new char[utf8Decoder.GetCharCount(buffer, 0, result.Count, result.EndOfMessage)];
+                        utf8Decoder.GetChars(buffer, 0, result.Count, chars, 0, result.EndOfMessage);
+                        messageBuilder.Append(chars);
                         chunkCount++;
 
                         if (result.EndOfMessage)

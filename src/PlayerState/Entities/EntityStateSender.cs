@@ -132,7 +132,7 @@ namespace FFSPeak.PlayerState.Entities
             var dto = new EntityStateDTO
             {
                 PlayerName = Plugin.LocalPlayerName,
-                Timestamp = Time.fixedDeltaTime - PlayerState.DeltaTimeOffset.Value,
+                Timestamp = Time.time - PlayerState.DeltaTimeOffset.Value,
             };
             foreach (var s in _senders)
                 s.PopulateDTO(dto);

@@ -92,9 +92,9 @@ internal sealed class WindZonesSender : IEntityTypeSender
                 cached.StormVisual = storm;
             }
 
-            float stormWindFactor = storm.windFactor;
-            var stormPosition = storm.transform.position;
-            var stormRotation = storm.transform.rotation;
+            float stormWindFactor = storm != null ? storm.windFactor : 0f;
+            var stormPosition = storm != null ? storm.transform.position : Vector3.zero;
+            var stormRotation = storm != null ? storm.transform.rotation : Quaternion.identity;
             var windDirection = zone.currentWindDirection;
 
             if (!_cache.TryGetValue(viewId, out var entry))

@@ -102,6 +102,7 @@ namespace FFSPeak.PlayerState
         /// consume and state callbacks added only once.
         /// </summary>
         private HashSet<int> registeredItemViewIDs = new HashSet<int>();
+        private List<Action> itemEventUnsubscribers = new List<Action>();
         private static CharacterRagdoll ragdoll;
         /// <summary>
         /// The live DTO that FixedUpdate writes into before each send. It is static, so
@@ -1496,6 +1497,15 @@ namespace FFSPeak.PlayerState
             ArrowShooterPatch.OnArrowShot -= HandleArrowShot;
             AfflictionVisualPatch.OnChanged -= HandleAfflictionChanged;
 
+            foreach (var unsubscribe in itemEventUnsubscribers)
+            {
+                unsubscribe();
+            }
+            itemEventUnsubscribers.Clear();
+            foreach (var key in CharacterToPlayerState.Where(pair => pair.Value == this).Select(pair => pair.Key).ToList())
+            {
+                CharacterToPlayerState.Remove(key);
+            }
             registeredItemViewIDs.Clear();
             Backpacks.Clear();
             backpackSlotsByViewId.Clear();
@@ -1797,9 +1807,18 @@ namespace FFSPeak.PlayerState
             {
                 return;
             }
-            newItem.onStashAction += () => OnItemStashed(newItem);
-            newItem.OnConsumed += () => OnItemConsumed(newItem);
-            newItem.OnStateChange += state => OnItemStateChange(newItem, state);
+            void Stashed() => OnItemStashed(newItem);
+            void Consumed() => OnItemConsumed(newItem);
+            void StateChanged(ItemState state) => OnItemStateChange(newItem, state);
+            newItem.onStashAction += Stashed;
+            newItem.OnConsumed += Consumed;
+            newItem.OnStateChange += StateChanged;
+            itemEventUnsubscribers.Add(() =>
+            {
+                newItem.onStashAction -= Stashed;
+                newItem.OnConsumed -= Consumed;
+                newItem.OnStateChange -= StateChanged;
+            });
         }
     }
 

@@ -491,8 +491,11 @@ namespace FFSPeak
             FfsPeakAssets = AssetBundle.LoadFromFile(path);
 
             Logger.LogMessage($"Loaded asset bundle with name [ffspeak_assets.bundle]: success={FfsPeakAssets != null}");
-            string[] assets = FfsPeakAssets.GetAllAssetNames();
-            Logger.LogMessage("Assets in bundle: " + string.Join(", ", assets));
+            if (FfsPeakAssets != null)
+            {
+                string[] assets = FfsPeakAssets.GetAllAssetNames();
+                Logger.LogMessage("Assets in bundle: " + string.Join(", ", assets));
+            }
 
 
             if (saveSpawnDataToLocalFile.Value)

@@ -2,8 +2,8 @@
  * Applies received wind zone states to local WindChillZone copies and their StormVisual children,
  * and can switch all of them off again. Apply resolves each entry by view ID through ResolveEntry,
  * which keeps a cache in front of the instance provider and drops entries whose zone has been
- * destroyed. DisableAll, which PlayerUnselected calls, resets only zones whose wind is currently
- * active. ClearCache empties both the cache and the provider, so later lookups start again from
+ * destroyed. DisableAll, which PlayerUnselected calls, resets every cached zone that still
+ * exists. ClearCache empties both the cache and the provider, so later lookups start again from
  * the provider.
  */
 using FFSPeak.InstanceProviders;
@@ -72,9 +72,9 @@ internal sealed class WindZonesReceiver : IEntityTypeReceiver
         foreach (var cached in _cache.Values)
         {
             var windZone = cached?.WindZone;
-            // Zones whose wind is already off are left as they are, so repeated calls only touch
-            // active ones.
-            if (windZone == null || !windZone.windActive)
+            // Zones whose wind is already off are still reset, so no stale inside-bounds state
+            // remains.
+            if (windZone == null)
             {
                 continue;
             }

@@ -21,10 +21,12 @@ namespace FFSPeak.RemotePlayers
         /// which lets Update stop at the first unexpired one.
         /// </summary>
         private Queue<(int viewId, Item item, float time)> pendingDestroyRequests = new Queue<(int, Item, float)>();
+        private Dictionary<int, float> latestRequestTimes = new Dictionary<int, float>();
 
         public void AddItemToDestroy(int viewId, Item item)
         {
             itemsPendingDestroy[viewId] = item;
+            latestRequestTimes[viewId] = Time.time;
             pendingDestroyRequests.Enqueue((viewId, item, Time.time));
         }
 
@@ -62,9 +64,11 @@ namespace FFSPeak.RemotePlayers
                     pendingDestroyRequests.Dequeue();
                     // A reclaimed item no longer has a dictionary entry, so its expired request is
                     // dropped without destroying anything.
-                    if (item != null && itemsPendingDestroy.ContainsKey(viewId))
+                    if (item != null && itemsPendingDestroy.TryGetValue(viewId, out var pendingItem) && pendingItem == item
+                        && latestRequestTimes.TryGetValue(viewId, out var latestTime) && latestTime == time)
                     {
                         itemsPendingDestroy.Remove(viewId);
+                        latestRequestTimes.Remove(viewId);
                         PhotonNetwork.Destroy(item.photonView);
                     }
                 }

@@ -215,7 +215,6 @@ public class RemotePlayer : MonoBehaviour
             if (lavaRising != null && initialLavaHeights.TryGetValue(lavaRising.photonView.ViewID, out var initialHeight))
             {
                 lavaRising.lava.MovePosition(new(lavaRising.transform.position.x, initialHeight, lavaRising.transform.position.z));
-                break;
             }
         }
     }
@@ -285,7 +284,12 @@ public class RemotePlayer : MonoBehaviour
         Singleton<RemotePlayerManager>.Instance.StartCoroutine(this.ApplyPlayerCustomizationCoroutine(customization));
     }
 
-    public void ChangeAudibility(bool audible) => SFX?.SetActive(audible);
+    public void ChangeAudibility(bool audible)
+    {
+        if (SFX == null) return;
+        SFX.SetActive(audible);
+        IsAudible = audible;
+    }
     public void ChangeVisibility(bool visible, bool includeName = true)
     {
         try
@@ -1009,15 +1013,15 @@ public class RemotePlayer : MonoBehaviour
     {
         try
         {
-            // Remove the bean
-            this.RemoveItem(data.ViewId);
-
             // Get plantPrefab from local item or any MagicBean
             MagicBean localBean = null;
             if (this.playerItems.TryGetValue(data.ViewId, out var item))
             {
                 localBean = item.GetComponent<MagicBean>();
             }
+
+            // Remove the bean
+            this.RemoveItem(data.ViewId);
             if (localBean == null)
             {
                 localBean = UnityEngine.Object.FindFirstObjectByType<MagicBean>();
@@ -1183,7 +1187,6 @@ public class RemotePlayer : MonoBehaviour
         remotePlayer.resolvedPlayerName = name;
         remotePlayer.AfflictionVisuals = characterObj.AddComponent<AfflictionVisualFeature>();
         remotePlayer.AfflictionVisuals.Initialize(remotePlayer);
-        remotePlayer.UpdateState(state);
 
         remotePlayer.Character = character;
         remotePlayer.player = player;
@@ -1197,6 +1200,8 @@ public class RemotePlayer : MonoBehaviour
 
         playerObj.SetActive(true);
         characterObj.SetActive(true);
+
+        remotePlayer.UpdateState(state);
 
         Plugin.Logger.LogMessage($"Spawned remote player: {name}");
 

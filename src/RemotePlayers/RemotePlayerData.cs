@@ -299,6 +299,7 @@ public class RemotePlayerData
         cachedCampfirePositions = [];
         cachedCumulativeMeters = [];
         cachedCampfireCount = -1;
+        maxPossibleHeight = 0;
     }
 
     /// <summary>

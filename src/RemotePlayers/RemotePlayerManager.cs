@@ -651,13 +651,8 @@ public class RemotePlayerManager : Singleton<RemotePlayerManager>
     /// </summary>
     public void Update() 
     {
-        if (Plugin.IsObserver)
+        if (Plugin.IsObserver && !CharacterInputPatch.TextFieldFocused)
         {
-            if (CharacterInputPatch.TextFieldFocused)
-            {
-                return;
-            }
-
             // Hide-others can only be toggled while someone is selected.
             if (Keybindings.IsPressed(ShortcutAction.HideOthers) && !string.IsNullOrEmpty(SelectedPlayerName))
             {
@@ -921,6 +916,7 @@ public class RemotePlayerManager : Singleton<RemotePlayerManager>
             if (remotePlayer == null)
             {
                 logger.LogWarning($"Failed to spawn remote player: {playerName}");
+                SpawningRemotePlayers.Remove(playerName);
                 return;
             }
 
@@ -930,7 +926,7 @@ public class RemotePlayerManager : Singleton<RemotePlayerManager>
                 playerData.UpdateFromState(playerState);
                 CustomizePlayer(playerName);
                 logger.LogMessage($"Spawned visual representation for: {playerName} (Total tracked: {remotePlayers.Count})");
-                playerData.ChangePlayerVisibility(!HideOthersActive);
+                playerData.ChangePlayerVisibility(!HideOthersActive || playerName == selectedPlayerName);
             }
             else
             {

@@ -174,8 +174,8 @@ public class RemotePlayerStaminaUI : MonoBehaviour {
     }
 
     private void OnDestroy() {
-        if (staminaBar != null) {
-            UnityEngine.Object.Destroy(staminaBar.gameObject);
+        if (barGroup != null) {
+            UnityEngine.Object.Destroy(barGroup);
         }
     }
 
@@ -218,7 +218,7 @@ public class RemotePlayerStaminaUI : MonoBehaviour {
         // just past 1.
         localStaminaBar.staminaBarOutlineOverflowBar.gameObject.SetActive(characterSync.statusSum > 1.005f);
 
-        ((Component)localStaminaBar).gameObject.SetActive(localStaminaBar.staminaBar.sizeDelta.x > localStaminaBar.minStaminaBarWidth);
+        ((Component)localStaminaBar.staminaBar).gameObject.SetActive(localStaminaBar.staminaBar.sizeDelta.x > localStaminaBar.minStaminaBarWidth);
         ((Component)localStaminaBar.maxStaminaBar).gameObject.SetActive(num2 > localStaminaBar.minStaminaBarWidth);
         bool flag = localStaminaBar.petrifyAffliction.gameObject.activeSelf;
         // Petrify alone also shows the extra bar, and its outline then spans the full bar width.

@@ -88,6 +88,7 @@ namespace FFSPeak.RemotePlayers
             var tracked = new TrackedItem
             {
                 Item = item,
+                GameObject = item?.gameObject,
                 ViewId = viewId,
                 LastKnownPosition = pos
             };
@@ -112,7 +113,10 @@ namespace FFSPeak.RemotePlayers
         {
             if (itemsByViewId.TryGetValue(viewId, out var existingItem))
             {
+                if (!ReferenceEquals(existingItem.Item, null)) itemsByItem.Remove(existingItem.Item);
                 existingItem.Item = item;
+                existingItem.GameObject = item?.gameObject;
+                if (!ReferenceEquals(item, null)) itemsByItem[item] = existingItem;
                 existingItem.LastKnownPosition = position;
                 return;
             }
@@ -122,7 +126,8 @@ namespace FFSPeak.RemotePlayers
                 Item = item,
                 GameObject = item?.gameObject,
                 ViewId = viewId,
-                LastKnownPosition = position
+                LastKnownPosition = position,
+                AddedTime = Time.time
             };
             item.transform.SetParent(PlayerItemsContainer.transform, true);
             itemsByViewId[viewId] = tracked;

@@ -49,6 +49,7 @@ namespace FFSPeak.UI.AdminMessage
                 var rect = textComponent.GetComponent<RectTransform>();
                 // These values equal AdminMessageUI's MESSAGE_WIDTH and MESSAGE_HEIGHT but are
                 // written out as numbers, so changing the constants does not change them.
+                rect.anchorMin = rect.anchorMax = new Vector2(0.5f, 0.5f);
                 rect.sizeDelta = new Vector2(500, 84);
             }
 

@@ -315,8 +315,8 @@ public class CheckpointTeleportUI : Singleton<CheckpointTeleportUI>
     int index = 0;
     foreach (Transform cp in CampfireManager.Instance.GetCampfires())
     {
-      // A null entry adds no row and no hotkey target but still advances index.
-      if (cp == null) { index++; continue; }
+      // A null entry adds no row and no hotkey target and does not advance index.
+      if (cp == null) continue;
       _checkpoints.Add(cp);
 
       string label = BuildLabel(index, cp);

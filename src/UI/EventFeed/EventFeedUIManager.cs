@@ -123,6 +123,7 @@ namespace FFSPeak.UI.EventFeed
         };
 
         private const float DEFAULT_LIFETIME = 4f;
+        private static readonly System.Random random = new System.Random();
 
 
         /// <summary>
@@ -131,8 +132,6 @@ namespace FFSPeak.UI.EventFeed
         /// </summary>
         public TestEventMessage(float lifetime = DEFAULT_LIFETIME)
         {
-            System.Random random = new System.Random();
-
             // Set random message and color
             this.messageText = TEST_MESSAGES[random.Next(TEST_MESSAGES.Length)];
             this.messageColor = COLORS[random.Next(COLORS.Length)];

@@ -191,7 +191,7 @@ namespace FFSPeak.UI
 
         private void OnNameChanged(ChangeEvent<string> evt)
         {
-            createButton.enabledSelf = ValidateLobbyName(evt.newValue);
+            createButton.SetEnabled(ValidateLobbyName(evt.newValue));
         }
 
         private bool ValidateLobbyName(string lobbyName)

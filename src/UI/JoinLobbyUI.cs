@@ -242,7 +242,7 @@ namespace FFSPeak.UI
                 if (joinButton != null)
                 {
                     // Recomputed every frame from the dropdown's current index.
-                    joinButton.enabledSelf = lobbiesDropdown != null && lobbiesDropdown.index > 0;
+                    joinButton.SetEnabled(lobbiesDropdown != null && lobbiesDropdown.index >= 0);
                 }
             }
         }
@@ -274,6 +274,7 @@ namespace FFSPeak.UI
             Plugin.Logger.LogMessage($"Joining lobby: {lobbyCode} (password: {(string.IsNullOrEmpty(password) ? "none" : "***")})");
             // Subscribed before the request is sent, so a load-level reply that arrives at once is
             // still handled.
+            PlayerNetworkManager.WsClient.WsClient.OnLoadLevel -= HandleLoadLevel;
             PlayerNetworkManager.WsClient.WsClient.OnLoadLevel += HandleLoadLevel;
             PlayerNetworkManager.SendJoinLobby(new JoinLobbyDTO(lobbyCode, password));
             
@@ -516,8 +517,11 @@ namespace FFSPeak.UI
             Unregister();
             // Removing the connect handler as well means a reconnect while hidden does not
             // subscribe to lobby info again.
-            PlayerNetworkManager.WsClient.WsClient.OnConnected -= RegisterOnConnected;
-            PlayerNetworkManager.WsClient.WsClient.OnDisconnected -= UnregisterOnDisconnected;
+            if (PlayerNetworkManager.WsClient?.WsClient != null)
+            {
+                PlayerNetworkManager.WsClient.WsClient.OnConnected -= RegisterOnConnected;
+                PlayerNetworkManager.WsClient.WsClient.OnDisconnected -= UnregisterOnDisconnected;
+            }
         }
 
         /// <summary>

@@ -457,7 +457,7 @@ namespace FFSPeak.UI
             {
                 // The Join, Join-without-spawn and Start buttons start disabled and are enabled
                 // only by OnLobbySelectionChanged once the dropdown has a selected index.
-                joinButton.enabledSelf = false;
+                joinButton.SetEnabled(false);
                 joinButton.RegisterCallback<ClickEvent>(evt =>
                 {
                     evt.StopPropagation();
@@ -467,7 +467,7 @@ namespace FFSPeak.UI
 
             if (joinNoSpawnButton != null)
             {
-                joinNoSpawnButton.enabledSelf = false;
+                joinNoSpawnButton.SetEnabled(false);
                 joinNoSpawnButton.RegisterCallback<ClickEvent>(evt =>
                 {
                     evt.StopPropagation();
@@ -481,7 +481,7 @@ namespace FFSPeak.UI
             // Start button
             if (startButton != null)
             {
-                startButton.enabledSelf = false;
+                startButton.SetEnabled(false);
                 startButton.RegisterCallback<ClickEvent>(evt =>
                 {
                     evt.StopPropagation();
@@ -791,9 +791,9 @@ namespace FFSPeak.UI
 
             // The index is -1 when the value is not one of the choices, which keeps these buttons
             // disabled.
-            startButton.enabledSelf = lobbiesDropdown != null && lobbiesDropdown.index >= 0;
-            joinButton.enabledSelf = lobbiesDropdown != null && lobbiesDropdown.index >= 0;
-            joinNoSpawnButton.enabledSelf = lobbiesDropdown != null && lobbiesDropdown.index >= 0;
+            startButton.SetEnabled(lobbiesDropdown != null && lobbiesDropdown.index >= 0);
+            joinButton.SetEnabled(lobbiesDropdown != null && lobbiesDropdown.index >= 0);
+            joinNoSpawnButton.SetEnabled(lobbiesDropdown != null && lobbiesDropdown.index >= 0);
             // Update lobby info if authenticated and lobby exists
             Plugin.Logger.LogMessage($"Lobby selected: {newLobbyCode}");
             Plugin.Logger.LogMessage($"Current lobby info: {currentLobbyInfo?.Lobbies?.Count} lobbies");

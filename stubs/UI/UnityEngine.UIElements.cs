@@ -147,7 +147,7 @@ namespace UnityEngine.UIElements
         public VisualElement parent { get; private set; }
         public virtual VisualElement contentContainer => this;
 
-        public bool enabledSelf { get; set; } = true;
+        public bool enabledSelf { get; private set; } = true;
         public bool enabledInHierarchy => enabledSelf && (parent == null || parent.enabledInHierarchy);
         public void SetEnabled(bool value) => enabledSelf = value;
 

@@ -475,7 +475,7 @@ namespace FFSPeak.UI
         {
             isWaitingToRegister = true;
             yield return new WaitUntil(() => PlayerNetworkManager.WsClient?.WsClient != null && PlayerNetworkManager.WsClient?.WsClient.IsConnected == true);
-            if (PlayerNetworkManager.WsClient?.WsClient != null)
+            if (isVisible && PlayerNetworkManager.WsClient?.WsClient != null)
             {
                 // Unsubscribe first to avoid duplicates
                 PlayerNetworkManager.WsClient.WsClient.OnConnected -= RegisterOnConnected;

@@ -669,16 +669,16 @@ namespace FFSPeak.UI
         }
 
         /// <summary>
-        /// Lists one "Level_N" entry per key in the spawn-data cache. For example, keys 2 and 5
-        /// give Level_2 and Level_5.
+        /// Lists one "Level_N" entry per key marked true in the spawn-data cache. For example, keys
+        /// 2 and 5 give Level_2 and Level_5.
         /// </summary>
         private void PopulateSpawnLevelDropdown()
         {
             if (levelClearDropdown != null)
             {
                 // Show only levels that have spawn data
-                levelClearDropdown.choices = spawnDataAvailable.Keys
-                    .Select(idx => $"Level_{idx}").ToList();
+                levelClearDropdown.choices = spawnDataAvailable.Where(kv => kv.Value)
+                    .Select(kv => $"Level_{kv.Key}").ToList();
             }
         }
 
@@ -912,6 +912,7 @@ namespace FFSPeak.UI
             Plugin.Logger.LogInfo($"Joining lobby: {lobbyCode}");
 
             // Register for load_level confirmation
+            ObserverNetworkManager.WsClient.WsClient.OnLoadLevel -= HandleLoadLevel;
             ObserverNetworkManager.WsClient.WsClient.OnLoadLevel += HandleLoadLevel;
 
             // Send join packet
@@ -947,27 +948,27 @@ namespace FFSPeak.UI
             }
 
             // Get selected level from dropdown
-            currentLevelIndex = levelDropdown.index;
+            int selectedIndex = levelDropdown.index;
             // An index of -1 means nothing is selected in the dropdown; the operator is warned,
             // but the command is still sent.
-            if (currentLevelIndex < 0 && stateField != null)
+            if (selectedIndex < 0 && stateField != null)
             {
                 stateField.value = "⚠ Will clear current level on the lobby.";
             }
 
             // minus 1 for proper level index
-            int levelIndex = currentLevelIndex - 1;
+            int levelIndex = selectedIndex - 1;
             // Get freeze value from toggle
             bool freezeInputs = freezeToggle.value;
 
             // Get player limit (default -1 if invalid)
             int playerLimit = -1; // default due to server behavior
-            // An empty or non-integer entry keeps -1. Any parsed value is raised to at least 1, so
-            // "0" becomes 1 and "8" stays 8.
+            // An empty, non-integer or negative entry keeps -1. Any other parsed value is raised to
+            // at least 1, so "0" becomes 1 and "8" stays 8.
             if (!string.IsNullOrEmpty(playerLimitField.value) &&
                 int.TryParse(playerLimitField.value, out int result))
             {
-                playerLimit = Mathf.Max(1, result);
+                playerLimit = result < 0 ? -1 : Mathf.Max(1, result);
             }
 
             Plugin.Logger.LogInfo(
@@ -1050,7 +1051,7 @@ namespace FFSPeak.UI
             yield return new WaitUntil(() =>
                 ObserverNetworkManager.WsClient?.WsClient != null &&
                 (ObserverNetworkManager.WsClient?.WsClient.IsConnected ?? false));
-            if (ObserverNetworkManager.WsClient?.WsClient != null)
+            if (isVisible && ObserverNetworkManager.WsClient?.WsClient != null)
             {
                 // Removing before adding keeps exactly one copy of each connection hook, however
                 // many times Register runs.
@@ -1100,8 +1101,11 @@ namespace FFSPeak.UI
             Unregister();
             // Detaching these hooks here is what stops RegisterOnConnected from re-subscribing
             // while the panel is closed.
-            ObserverNetworkManager.WsClient.WsClient.OnConnected -= RegisterOnConnected;
-            ObserverNetworkManager.WsClient.WsClient.OnDisconnected -= UnregisterOnDisconnected;
+            if (ObserverNetworkManager.WsClient?.WsClient != null)
+            {
+                ObserverNetworkManager.WsClient.WsClient.OnConnected -= RegisterOnConnected;
+                ObserverNetworkManager.WsClient.WsClient.OnDisconnected -= UnregisterOnDisconnected;
+            }
             // Hide create lobby dialog
             createLobbyDialog?.Hide();
         }

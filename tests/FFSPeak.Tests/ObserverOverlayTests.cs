@@ -16,7 +16,7 @@ namespace FFSPeak.Tests
             Assert.Contains("ListView selection changed. Selected : Alice index: 0", observer);
             Assert.Contains("Teleporting to player: Alice", observer);
             Assert.Contains("[host] on screen: Alice\n", observer.Replace("\r", ""));
-            Assert.Contains("[host] on screen: Players in Level_1: <size=26>1/1</size>", observer);
+            Assert.Contains("[host] on screen: Players in Level_1: <size=26>1</size>", observer);
             Assert.Contains("[host] on screen: FPS: ", observer);
             Assert.Contains("[host] on screen: FFS Peak : INPUTS DISABLED", player);
         }

@@ -80,15 +80,19 @@ namespace FFSPeak.UI
         /// </summary>
         protected void Start()
         {
-            Plugin.LevelLoaded += levelName =>
-            {
-                SetFreezeButtonState(InputManager.PlayersInputsEnabled);
-            };
-            RemotePlayerManager.Instance.OnSelectedPlayerChanged += playerName =>
-            {
-                Logger.LogInfo($"RemotePlayerManager selected player changed: {playerName}");
-                UpdateSelectedPlayerIndex();
-            };
+            Plugin.LevelLoaded += OnLevelLoaded;
+            RemotePlayerManager.Instance.OnSelectedPlayerChanged += OnManagerSelectedPlayerChanged;
+        }
+
+        private void OnLevelLoaded(string levelName)
+        {
+            SetFreezeButtonState(InputManager.PlayersInputsEnabled);
+        }
+
+        private void OnManagerSelectedPlayerChanged(string playerName)
+        {
+            Logger.LogInfo($"RemotePlayerManager selected player changed: {playerName}");
+            UpdateSelectedPlayerIndex();
         }
 
         /// <summary>
@@ -565,7 +569,10 @@ namespace FFSPeak.UI
 
         private void OnMouseLeavePlayerList(MouseLeaveEvent evt)
         {
-            IsPointerOverPlayerListUI = false;
+            if (evt.target == root)
+            {
+                IsPointerOverPlayerListUI = false;
+            }
         }
 
         private void OnPlayerListWheel(WheelEvent evt)
@@ -650,6 +657,11 @@ namespace FFSPeak.UI
         {
             // Cleared so that a true value does not outlive the panel.
             IsPointerOverPlayerListUI = false;
+            Plugin.LevelLoaded -= OnLevelLoaded;
+            if (RemotePlayerManager.Instance != null)
+            {
+                RemotePlayerManager.Instance.OnSelectedPlayerChanged -= OnManagerSelectedPlayerChanged;
+            }
             if (root != null)
             {
                 root.UnregisterCallback<MouseEnterEvent>(OnMouseEnterPlayerList, TrickleDown.TrickleDown);

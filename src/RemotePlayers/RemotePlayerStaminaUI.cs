@@ -198,47 +198,45 @@ public class RemotePlayerStaminaUI : MonoBehaviour {
 
         barGroup.SetActive(newVisibility);
 
-        StaminaBar localStaminaBar = staminaBar;
-
         // Target width is the stamina fraction times the full bar width plus the offset, never
         // below 0, eased by Time.deltaTime times 10. For example, with 0.5 stamina, a width of 200
         // and an offset of 0, the target is 100, and at 60 fps the first frame moves from 0 to
         // about 16.7.
-        float num = Mathf.Max(0f, characterSync.stammina * localStaminaBar.fullBar.sizeDelta.x + localStaminaBar.staminaBarOffset);
-        localStaminaBar.staminaBar.sizeDelta = new Vector2(Mathf.Lerp(localStaminaBar.staminaBar.sizeDelta.x, num, Time.deltaTime * 10f), localStaminaBar.staminaBar.sizeDelta.y);
+        float staminaWidth = Mathf.Max(0f, characterSync.stammina * staminaBar.fullBar.sizeDelta.x + staminaBar.staminaBarOffset);
+        staminaBar.staminaBar.sizeDelta = new Vector2(Mathf.Lerp(staminaBar.staminaBar.sizeDelta.x, staminaWidth, Time.deltaTime * 10f), staminaBar.staminaBar.sizeDelta.y);
 
-        float num2 = Mathf.Max(0f, characterSync.maxStammina * localStaminaBar.fullBar.sizeDelta.x + localStaminaBar.staminaBarOffset);
-        localStaminaBar.maxStaminaBar.sizeDelta = new Vector2(Mathf.Lerp(localStaminaBar.maxStaminaBar.sizeDelta.x, num2, Time.deltaTime * 10f), localStaminaBar.maxStaminaBar.sizeDelta.y);
+        float maxStaminaWidth = Mathf.Max(0f, characterSync.maxStammina * staminaBar.fullBar.sizeDelta.x + staminaBar.staminaBarOffset);
+        staminaBar.maxStaminaBar.sizeDelta = new Vector2(Mathf.Lerp(staminaBar.maxStaminaBar.sizeDelta.x, maxStaminaWidth, Time.deltaTime * 10f), staminaBar.maxStaminaBar.sizeDelta.y);
 
         // Width is 14 plus the full width times the status sum, with the sum floored at 1. For
         // example, a sum of 1.3 and a width of 200 give 274, and any sum of 1 or below gives 214.
-        localStaminaBar.staminaBarOutline.sizeDelta = new Vector2(14f + Mathf.Max(1f, characterSync.statusSum) * localStaminaBar.fullBar.sizeDelta.x, localStaminaBar.staminaBarOutline.sizeDelta.y);
+        staminaBar.staminaBarOutline.sizeDelta = new Vector2(14f + Mathf.Max(1f, characterSync.statusSum) * staminaBar.fullBar.sizeDelta.x, staminaBar.staminaBarOutline.sizeDelta.y);
 
         // The small tolerance above 1 keeps the overflow bar hidden when rounding lifts the sum
         // just past 1.
-        localStaminaBar.staminaBarOutlineOverflowBar.gameObject.SetActive(characterSync.statusSum > 1.005f);
+        staminaBar.staminaBarOutlineOverflowBar.gameObject.SetActive(characterSync.statusSum > 1.005f);
 
-        ((Component)localStaminaBar.staminaBar).gameObject.SetActive(localStaminaBar.staminaBar.sizeDelta.x > localStaminaBar.minStaminaBarWidth);
-        ((Component)localStaminaBar.maxStaminaBar).gameObject.SetActive(num2 > localStaminaBar.minStaminaBarWidth);
-        bool flag = localStaminaBar.petrifyAffliction.gameObject.activeSelf;
+        staminaBar.staminaBar.gameObject.SetActive(staminaBar.staminaBar.sizeDelta.x > staminaBar.minStaminaBarWidth);
+        staminaBar.maxStaminaBar.gameObject.SetActive(maxStaminaWidth > staminaBar.minStaminaBarWidth);
+        bool petrified = staminaBar.petrifyAffliction.gameObject.activeSelf;
         // Petrify alone also shows the extra bar, and its outline then spans the full bar width.
-        bool flag2 = characterSync.extraStammina > 0f || flag;
-        localStaminaBar.extraBar.gameObject.SetActive(flag2);
+        bool showExtraBar = characterSync.extraStammina > 0f || petrified;
+        staminaBar.extraBar.gameObject.SetActive(showExtraBar);
 
-        if (flag2) {
-            float num3 = Mathf.Max(0f, characterSync.extraStammina * localStaminaBar.fullBar.sizeDelta.x);
+        if (showExtraBar) {
+            float extraStaminaWidth = Mathf.Max(0f, characterSync.extraStammina * staminaBar.fullBar.sizeDelta.x);
             // This reads the width set on the previous refresh, so the fill's visibility lags one
             // refresh. Because the width is floored at 6, only values above 6.1 count as real
             // extra stamina.
-            localStaminaBar.extraBarStamina.gameObject.SetActive(localStaminaBar.extraBarStamina.sizeDelta.x > 6.1f);
-            localStaminaBar.extraStaminaIcon.gameObject.SetActive(localStaminaBar.extraBarStamina.gameObject.activeSelf);
+            staminaBar.extraBarStamina.gameObject.SetActive(staminaBar.extraBarStamina.sizeDelta.x > 6.1f);
+            staminaBar.extraStaminaIcon.gameObject.SetActive(staminaBar.extraBarStamina.gameObject.activeSelf);
             // The outline is the chosen width plus 12, never below 20. For example, an
             // extra-stamina width of 4 gives 20.
-            localStaminaBar.extraBarOutline.sizeDelta = new Vector2(Mathf.Max(20f, (flag ? localStaminaBar.fullBar.sizeDelta.x : num3) + 12f), localStaminaBar.extraBarOutline.sizeDelta.y);
-            localStaminaBar.extraBarStamina.sizeDelta = new Vector2(Mathf.Max(6f, num3), localStaminaBar.extraBarStamina.sizeDelta.y);
+            staminaBar.extraBarOutline.sizeDelta = new Vector2(Mathf.Max(20f, (petrified ? staminaBar.fullBar.sizeDelta.x : extraStaminaWidth) + 12f), staminaBar.extraBarOutline.sizeDelta.y);
+            staminaBar.extraBarStamina.sizeDelta = new Vector2(Mathf.Max(6f, extraStaminaWidth), staminaBar.extraBarStamina.sizeDelta.y);
         }
-        localStaminaBar.shield.gameObject.SetActive(characterSync.isInvincible);
-        localStaminaBar.rainbowStamina.enabled = characterSync.infiniteStam;
+        staminaBar.shield.gameObject.SetActive(characterSync.isInvincible);
+        staminaBar.rainbowStamina.enabled = characterSync.infiniteStam;
     }
 
     /// <summary>
@@ -250,28 +248,28 @@ public class RemotePlayerStaminaUI : MonoBehaviour {
             return;
         }
 
-        foreach(var keyValuePair in staminaBar!.afflictions) {
-            float num;
-            if (!keyValuePair.isPetrify) {
-                num = character.refs.afflictions.GetCurrentStatus(keyValuePair.afflictionType);
+        foreach(var affliction in staminaBar!.afflictions) {
+            float level;
+            if (!affliction.isPetrify) {
+                level = character.refs.afflictions.GetCurrentStatus(affliction.afflictionType);
             } else {
                 // This turns a 0–100 amount into a fraction, so 50 becomes 0.5.
-                num = character.data.petrifyAmount / 100.0f;
+                level = character.data.petrifyAmount / 100.0f;
             }
-            float num2 = staminaBar.fullBar.sizeDelta.x * num;
+            float width = staminaBar.fullBar.sizeDelta.x * level;
             // Levels of 1% or less hide the segment, and any shown segment is widened to at least
             // minAfflictionWidth.
-            if (num > 0.01f) {
-                if (num2 < staminaBar.minAfflictionWidth) {
-                    num2 = staminaBar.minAfflictionWidth;
+            if (level > 0.01f) {
+                if (width < staminaBar.minAfflictionWidth) {
+                    width = staminaBar.minAfflictionWidth;
                 }
-                keyValuePair.gameObject.SetActive(true);
-                keyValuePair.size = num2;
+                affliction.gameObject.SetActive(true);
+                affliction.size = width;
             } else {
-                keyValuePair.gameObject.SetActive(false);
+                affliction.gameObject.SetActive(false);
             }
 
-            keyValuePair.UpdateAffliction(staminaBar);
+            affliction.UpdateAffliction(staminaBar);
         }
     }
 }

@@ -507,12 +507,12 @@ namespace FFSPeak.CameraSystem
             // only after FOCUS_INPUT_DELAY. For example, if the window is clicked into focus at 0
             // s, a left click at 0.3 s is ignored and one at 0.6 s selects the next player. The
             // FreeCam and VoidToggle shortcuts are not gated by focus or by text fields.
-            bool flag = Application.isFocused;
-            if (!hadFocus && flag)
+            bool isFocused = Application.isFocused;
+            if (!hadFocus && isFocused)
             {
                 timeSinceFocusGained = 0f;
             }
-            hadFocus = flag;
+            hadFocus = isFocused;
             timeSinceFocusGained += Time.unscaledDeltaTime;
             bool focused = timeSinceFocusGained > FOCUS_INPUT_DELAY;
 

@@ -70,8 +70,8 @@ namespace FFSPeak.RemotePlayers.Entities
                     Transform transform = spiderEntry.Spider.spider.transform;
                     // State 0 forces a snap on every frame it is reported, so the spider sits
                     // exactly on the target instead of lagging behind it.
-                    bool flag = spiderEntry.Target.SpiderState == 0;
-                    if (spiderEntry.SnapNext || flag)
+                    bool idle = spiderEntry.Target.SpiderState == 0;
+                    if (spiderEntry.SnapNext || idle)
                     {
                         transform.SetPositionAndRotation(spiderEntry.Target.Position, spiderEntry.Target.Rotation);
                         spiderEntry.SnapNext = false;

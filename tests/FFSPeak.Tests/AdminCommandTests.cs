@@ -13,7 +13,7 @@ namespace FFSPeak.Tests
 {
     public class AdminCommandTests
     {
-        // Job 10: the observer starts Level_1 on the lobby and joins it, opens the admin command panel (F5) and the
+        // The observer starts Level_1 on the lobby and joins it, opens the admin command panel (F5) and the
         // admin console (Ctrl+F1), and presses Freeze players; the player reloads frozen and stops climbing.
         [Fact]
         public void ObserverFreezesThePlayerFromTheAdminCommandPanel()

@@ -6,7 +6,7 @@ namespace FFSPeak.Tests
 {
     public class AdminMessageAndCommandTests
     {
-        // Job 8: the observer's message panel sends a message that the relay hands to the player, who shows it.
+        // The observer's message panel sends a message that the relay hands to the player, who shows it.
         [Fact]
         public void ObserverMessageIsShownOnThePlayer()
         {
@@ -17,7 +17,7 @@ namespace FFSPeak.Tests
             Assert.Contains("[host] on screen: Hello", player);
         }
 
-        // Job 9: from the administration panel the observer teleports the player and disables its inputs; the
+        // From the administration panel the observer teleports the player and disables its inputs; the
         // player runs both commands and the observer sees it at the new height.
         [Fact]
         public void AdministrationPanelTeleportsThePlayerAndDisablesItsInputs()
@@ -31,7 +31,7 @@ namespace FFSPeak.Tests
             Assert.Contains(heights, h => h >= 50f);
         }
 
-        // Job 9 (kick): the administration panel kicks the player, who leaves the level for the airport.
+        // The administration panel kicks the player, who leaves the level for the airport.
         [Fact]
         public void KickedPlayerLeavesTheLevelForTheAirport()
         {
@@ -45,7 +45,7 @@ namespace FFSPeak.Tests
             Assert.Contains("Loaded scene : [Airport]", player.Substring(kicked));
         }
 
-        // Job 9 (spawn item): the administration panel spawns a lantern at the player, whose copy the observer
+        // The administration panel spawns a lantern at the player, whose copy the observer
         // places where the player's lies.
         [Fact]
         public void SpawnedItemReachesTheObserver()

@@ -24,7 +24,7 @@ namespace FFSPeak.Tests
     [Collection("In-process engine")] // the engine stand-in's object list is not shared across threads
     public class EntityStreamingTests
     {
-        // Job 2: a tornado drifts and a scorpion walks through the player's level; the observer follows the player from
+        // A tornado drifts and a scorpion walks through the player's level; the observer follows the player from
         // its player list and rebuilds both where the player's are, moving with them.
         [Fact]
         public void ObserverFollowingThePlayerRebuildsItsTornadoAndMob()
@@ -41,7 +41,7 @@ namespace FFSPeak.Tests
             Assert.True(zs.Last() > zs.First());
         }
 
-        // Job 2 (resume after reconnect): the relay goes down while the player climbs and comes back; the player
+        // The relay goes down while the player climbs and comes back; the player
         // reconnects on its own and resumes with its last state, so an observer that joins afterwards rebuilds it at once.
         [Fact]
         public void PlayerResumesAfterTheRelayRestartsAndALateObserverRebuildsIt()

@@ -4,7 +4,7 @@ namespace FFSPeak.Tests
 {
     public class EventFeedTests
     {
-        // Job 7: Alice climbs to the first campfire and lights it; the observer's event feed shows her joining the
+        // Alice climbs to the first campfire and lights it; the observer's event feed shows her joining the
         // level and reaching the campfire.
         [Fact]
         public void ObserverFeedShowsPlayerReachingCampfire()
@@ -15,7 +15,7 @@ namespace FFSPeak.Tests
             Assert.Contains("[host] on screen: Alice reached campfire 1", observer);
         }
 
-        // Job 7 (deaths): the game reports Alice dead; the observer's event feed shows it.
+        // The game reports Alice dead; the observer's event feed shows it.
         [Fact]
         public void ObserverFeedShowsPlayerDeath()
         {

@@ -11,7 +11,7 @@ namespace FFSPeak.Tests
 {
     public class LevelLoadTests
     {
-        // Job 4: the observer saves spawn data in its level, creates a lobby and uploads the data there; the player
+        // The observer saves spawn data in its level, creates a lobby and uploads the data there; the player
         // joins the lobby (and acks the data), the observer starts Level_1, and the player's kiosk loads it with the
         // lobby's items.
         [Fact]

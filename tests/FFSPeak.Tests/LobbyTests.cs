@@ -4,7 +4,7 @@ namespace FFSPeak.Tests
 {
     public class LobbyTests
     {
-        // Job 5: the observer creates a lobby with a password in its lobby manager; the player, who sees it through
+        // The observer creates a lobby with a password in its lobby manager; the player, who sees it through
         // lobby_info, is refused without the password and joins with it; the observer's lobby info then counts them.
         // Then the player goes back to the first lobby in the list, 000000.
         [Fact]

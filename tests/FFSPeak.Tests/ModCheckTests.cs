@@ -10,7 +10,7 @@ namespace FFSPeak.Tests
     [Collection("In-process engine")]
     public class ModCheckTests
     {
-        // Job 1: a player starts with a plug-in that is not on the allowlist: the Harmony patches are applied, the
+        // A player starts with a plug-in that is not on the allowlist: the Harmony patches are applied, the
         // check names the plug-in, the forbidden-mod overlay comes up and the airport never connects to the server.
         [Fact]
         public void UnlistedPluginShowsTheForbiddenModOverlayAndKeepsThePlayerOffline()

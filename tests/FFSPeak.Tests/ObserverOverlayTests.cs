@@ -4,7 +4,7 @@ namespace FFSPeak.Tests
 {
     public class ObserverOverlayTests
     {
-        // Job 6: the observer starts the level from its lobby screen, picks Alice from the player list with key 1,
+        // The observer starts the level from its lobby screen, picks Alice from the player list with key 1,
         // shows the FPS counter and freezes the players from the player list; height bar, level count and the
         // players' input-disabled notice appear on screen.
         [Fact]

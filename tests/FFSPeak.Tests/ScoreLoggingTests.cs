@@ -8,7 +8,7 @@ namespace FFSPeak.Tests
 {
     public class ScoreLoggingTests
     {
-        // Job 13: Ctrl+S on the observer switches score logging on, writes the scores at once and then again every
+        // Ctrl+S on the observer switches score logging on, writes the scores at once and then again every
         // ScoreLoggingInterval seconds, one CSV per write under ScoreLoggingFolderPath (default "Scores", relative to
         // the game's working folder) with a row per tracked player.
         [Fact]

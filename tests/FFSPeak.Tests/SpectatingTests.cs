@@ -9,7 +9,7 @@ namespace FFSPeak.Tests
 {
     public class SpectatingTests
     {
-        // Job 12: on the observer's free camera the user picks the first player with 1, follows her with F, shows the
+        // On the observer's free camera the user picks the first player with 1, follows her with F, shows the
         // void with V, leaves the free camera with F7 and sends the observer's own character back to spawn with R.
         [Fact]
         public void ObserverSelectsFollowsAndTogglesVoidAndFreeCam()

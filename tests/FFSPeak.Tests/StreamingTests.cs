@@ -20,7 +20,7 @@ namespace FFSPeak.Tests
             Assert.True(heights.Last() > heights.First());
         }
 
-        // Job 2 (items): the player picks up a spawned lantern and drops it higher up; the observer shows it in
+        // The player picks up a spawned lantern and drops it higher up; the observer shows it in
         // Alice's hand and then where she dropped it.
         [Fact]
         public void PickupAndDropReachTheObserver()
@@ -34,7 +34,7 @@ namespace FFSPeak.Tests
             Assert.Contains(dropped, observer.Substring(held));
         }
 
-        // Job 2 (ropes): the rope the player places hangs at the same spot on the observer.
+        // The rope the player places hangs at the same spot on the observer.
         [Fact]
         public void PlacedRopeReachesTheObserver()
         {

@@ -12,7 +12,7 @@ namespace FFSPeak.Tests
 {
     public class ToolboxKeybindingsTests
     {
-        // Job 11: in the level the observer opens the pause menu, the controls page and the keybindings screen,
+        // In the level the observer opens the pause menu, the controls page and the keybindings screen,
         // rebinds the toolbox to F8 and leaves with Escape (the pause menu stays open), then opens the suitcases
         // from the toolbox (once per level) and hides the toolbox with its new key.
         [Fact]

@@ -20,12 +20,12 @@ public class InputDisabledUI : Singleton<InputDisabledUI>
 	public void Show()
 	{
 		// Before CreateUI has set the container, Show and Hide do nothing.
-		uiContainer?.SetActive(value: true);
+		uiContainer?.SetActive(true);
 	}
 
 	public void Hide()
 	{
-		uiContainer?.SetActive(value: false);
+		uiContainer?.SetActive(false);
 	}
 
 	protected override void Initialize()

@@ -100,7 +100,7 @@ namespace FFSPeak.RemotePlayers.Entities
                     // while it is being enumerated.
                     if (!mobEntry.IsPooled && mobEntry.Mob != null && mobEntry.Mob.visuals != null)
                     {
-                        mobEntry.Mob.visuals.gameObject.SetActive(value: false);
+                        mobEntry.Mob.visuals.gameObject.SetActive(false);
                     }
                     _instances.Release(key);
                     (list ?? (list = new List<int>())).Add(key);

@@ -70,7 +70,7 @@ namespace FFSPeak.RemotePlayers.Entities
                     Transform transform = spiderEntry.Spider.spider.transform;
                     // State 0 forces a snap on every frame it is reported, so the spider sits
                     // exactly on the target instead of lagging behind it.
-                    bool idle = spiderEntry.Target.SpiderState == 0;
+                    bool idle = spiderEntry.Target.SpiderState == SpiderSyncEntry.STATE_IDLE;
                     if (spiderEntry.SnapNext || idle)
                     {
                         transform.SetPositionAndRotation(spiderEntry.Target.Position, spiderEntry.Target.Rotation);
@@ -78,8 +78,8 @@ namespace FFSPeak.RemotePlayers.Entities
                         continue;
                     }
                     // Smoothing is based on frame time: at 60 fps t = 12 × 0.0167 ≈ 0.2, so about
-                    // a fifth of the gap closes each frame. The literal 12 matches LERP_SPEED.
-                    float t = 12f * Time.deltaTime;
+                    // a fifth of the gap closes each frame.
+                    float t = LERP_SPEED * Time.deltaTime;
                     transform.SetPositionAndRotation(Vector3.Lerp(transform.position, spiderEntry.Target.Position, t), Quaternion.Slerp(transform.rotation, spiderEntry.Target.Rotation, t));
                 }
             }
@@ -106,7 +106,7 @@ namespace FFSPeak.RemotePlayers.Entities
                 }
                 value = new SpiderEntry(spider);
                 _cache[entry.ViewId] = value;
-                spider.gameObject.SetActive(value: true);
+                spider.gameObject.SetActive(true);
             }
             if (value.LastPlayerName != null && value.LastPlayerName != playerName)
             {

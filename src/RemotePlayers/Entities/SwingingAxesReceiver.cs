@@ -89,22 +89,22 @@ namespace FFSPeak.RemotePlayers.Entities
             {
                 return;
             }
-            foreach (var (value, swingingAxeSyncEntry) in _desired)
+            foreach (var (position, swingingAxeSyncEntry) in _desired)
             {
-                SwingingAxe instance = SwingingAxeInstanceProvider.Find(value)?.Instance;
-                if (!(instance == null))
+                SwingingAxe instance = SwingingAxeInstanceProvider.Find(position)?.Instance;
+                if (instance != null)
                 {
                     // A baseline is taken only for a new position, or when a different axe now
                     // sits there, so it captures the values from before the first override.
-                    if (!_baselines.TryGetValue(value, out Baseline value2) || !(value2.Axe == instance))
+                    if (!_baselines.TryGetValue(position, out Baseline baseline) || baseline.Axe != instance)
                     {
-                        value2 = new Baseline
+                        baseline = new Baseline
                         {
                             Axe = instance,
                             Active = instance.gameObject.activeSelf,
                             CycleOffset = instance.cycleOffset
                         };
-                        _baselines[value] = value2;
+                        _baselines[position] = baseline;
                     }
                     instance.cycleOffset = swingingAxeSyncEntry.CycleOffset;
                     if (instance.gameObject.activeSelf != swingingAxeSyncEntry.Active)
@@ -116,9 +116,9 @@ namespace FFSPeak.RemotePlayers.Entities
         }
         public void PlayerUnselected()
         {
-            foreach (Baseline value in _baselines.Values)
+            foreach (Baseline baseline in _baselines.Values)
             {
-                Restore(value);
+                Restore(baseline);
             }
             _baselines.Clear();
             _desired.Clear();
@@ -128,7 +128,7 @@ namespace FFSPeak.RemotePlayers.Entities
         /// </summary>
         private static void Restore(Baseline baseline)
         {
-            if (!(baseline.Axe == null))
+            if (baseline.Axe != null)
             {
                 baseline.Axe.cycleOffset = baseline.CycleOffset;
                 if (baseline.Axe.gameObject.activeSelf != baseline.Active)

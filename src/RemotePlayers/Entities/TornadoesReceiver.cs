@@ -35,7 +35,7 @@ namespace FFSPeak.RemotePlayers.Entities
                 // active.
                 if (tornado.Scale <= DEAD_SCALE)
                 {
-                    if (_active.TryGetValue(tornado.ViewId, out TornadoRuntime value2))
+                    if (_active.TryGetValue(tornado.ViewId, out _))
                     {
                         _instances.Release(tornado.ViewId);
                         _active.Remove(tornado.ViewId);
@@ -45,25 +45,25 @@ namespace FFSPeak.RemotePlayers.Entities
                 // Creation sets the transform and the targets to the same values, so the first
                 // Update has nothing to ease. If the provider returns null, the entry is skipped
                 // and not retried until another report arrives.
-                if (!_active.TryGetValue(tornado.ViewId, out TornadoRuntime value3) || value3.Tornado == null)
+                if (!_active.TryGetValue(tornado.ViewId, out TornadoRuntime runtime) || runtime.Tornado == null)
                 {
-                    Tornado tornado2 = _instances.GetOrCreate(tornado.ViewId);
-                    if (!(tornado2 == null))
+                    Tornado instance = _instances.GetOrCreate(tornado.ViewId);
+                    if (instance != null)
                     {
-                        value3 = new TornadoRuntime(tornado2)
+                        runtime = new TornadoRuntime(instance)
                         {
                             TargetPosition = tornado.Position,
                             TargetScale = tornado.Scale
                         };
-                        _active[tornado.ViewId] = value3;
-                        tornado2.transform.position = tornado.Position;
-                        tornado2.transform.localScale = Vector3.one * tornado.Scale;
-                        tornado2.gameObject.SetActive(value: true);
+                        _active[tornado.ViewId] = runtime;
+                        instance.transform.position = tornado.Position;
+                        instance.transform.localScale = Vector3.one * tornado.Scale;
+                        instance.gameObject.SetActive(true);
                     }
                     continue;
                 }
-                value3.TargetPosition = tornado.Position;
-                value3.TargetScale = tornado.Scale;
+                runtime.TargetPosition = tornado.Position;
+                runtime.TargetScale = tornado.Scale;
             }
         }
         public void Update()

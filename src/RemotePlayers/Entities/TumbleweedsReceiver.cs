@@ -63,11 +63,11 @@ namespace FFSPeak.RemotePlayers.Entities
                 if (!(tumbleWeed == null) && tumbleWeed.gameObject.activeSelf)
                 {
                     TumbleweedTarget component = tumbleWeed.GetComponent<TumbleweedTarget>();
-                    if (!(component == null))
+                    if (component != null)
                     {
                         // At 30 fps t = 12 × 0.033 ≈ 0.4, so about 40% of the gap in position,
-                        // rotation and scale closes each frame. The literal 12 matches LERP_SPEED.
-                        float t = 12f * Time.deltaTime;
+                        // rotation and scale closes each frame.
+                        float t = LERP_SPEED * Time.deltaTime;
                         tumbleWeed.transform.SetPositionAndRotation(Vector3.Lerp(tumbleWeed.transform.position, component.TargetPosition, t), Quaternion.Slerp(tumbleWeed.transform.rotation, component.TargetRotation, t));
                         tumbleWeed.transform.localScale = Vector3.Lerp(tumbleWeed.transform.localScale, Vector3.one * component.TargetScale, t);
                     }
@@ -114,39 +114,39 @@ namespace FFSPeak.RemotePlayers.Entities
             // A new binding, or one whose instance was destroyed, gets an instance placed exactly
             // at the reported transform. A null from the provider returns false, and the caller
             // then queues the entry.
-            if (!_active.TryGetValue(entry.ViewId, out TumbleWeed value) || value == null)
+            if (!_active.TryGetValue(entry.ViewId, out TumbleWeed tumbleweed) || tumbleweed == null)
             {
-                value = _instances.GetOrCreate(entry.ViewId);
-                if (value == null)
+                tumbleweed = _instances.GetOrCreate(entry.ViewId);
+                if (tumbleweed == null)
                 {
                     return false;
                 }
-                _active[entry.ViewId] = value;
-                value.transform.SetPositionAndRotation(entry.Position, entry.Rotation);
-                value.transform.localScale = Vector3.one * entry.Scale;
-                TumbleweedTarget tumbleweedTarget = value.GetComponent<TumbleweedTarget>();
+                _active[entry.ViewId] = tumbleweed;
+                tumbleweed.transform.SetPositionAndRotation(entry.Position, entry.Rotation);
+                tumbleweed.transform.localScale = Vector3.one * entry.Scale;
+                TumbleweedTarget tumbleweedTarget = tumbleweed.GetComponent<TumbleweedTarget>();
                 if (tumbleweedTarget == null)
                 {
-                    tumbleweedTarget = value.gameObject.AddComponent<TumbleweedTarget>();
+                    tumbleweedTarget = tumbleweed.gameObject.AddComponent<TumbleweedTarget>();
                 }
                 tumbleweedTarget.TargetPosition = entry.Position;
                 tumbleweedTarget.TargetRotation = entry.Rotation;
                 tumbleweedTarget.TargetScale = entry.Scale;
-                value.gameObject.SetActive(value: true);
+                tumbleweed.gameObject.SetActive(true);
             }
             else
             {
                 // An existing instance is reactivated and retargeted only; its transform is left
                 // to Update's easing.
-                value.gameObject.SetActive(value: true);
-                TumbleweedTarget tumbleweedTarget2 = value.GetComponent<TumbleweedTarget>();
-                if (tumbleweedTarget2 == null)
+                tumbleweed.gameObject.SetActive(true);
+                TumbleweedTarget tumbleweedTarget = tumbleweed.GetComponent<TumbleweedTarget>();
+                if (tumbleweedTarget == null)
                 {
-                    tumbleweedTarget2 = value.gameObject.AddComponent<TumbleweedTarget>();
+                    tumbleweedTarget = tumbleweed.gameObject.AddComponent<TumbleweedTarget>();
                 }
-                tumbleweedTarget2.TargetPosition = entry.Position;
-                tumbleweedTarget2.TargetRotation = entry.Rotation;
-                tumbleweedTarget2.TargetScale = entry.Scale;
+                tumbleweedTarget.TargetPosition = entry.Position;
+                tumbleweedTarget.TargetRotation = entry.Rotation;
+                tumbleweedTarget.TargetScale = entry.Scale;
             }
             return true;
         }

@@ -175,9 +175,9 @@ public class InputManager : Singleton<InputManager>
             }
             if (!Character.localCharacter.refs.afflictions.HasAfflictionType(Affliction.AfflictionType.NoHunger, out _))
             {
-                var affliction1 = new Affliction_NoHunger();
-                affliction1.totalTime = .5f;
-                Character.localCharacter.refs.afflictions.AddAffliction(affliction1, false);
+                var noHunger = new Affliction_NoHunger();
+                noHunger.totalTime = .5f;
+                Character.localCharacter.refs.afflictions.AddAffliction(noHunger, false);
             }
         }
 

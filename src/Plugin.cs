@@ -795,9 +795,9 @@ namespace FFSPeak
         /// Each branch below tests which scenes are loaded overall, so one load event can pass
         /// through several branches.
         /// </summary>
-        private void OnSceneLoaded(Scene arg0, LoadSceneMode arg1)
+        private void OnSceneLoaded(Scene scene, LoadSceneMode mode)
         {
-            Logger.LogInfo($"Loaded scene : [{arg0.name}]");
+            Logger.LogInfo($"Loaded scene : [{scene.name}]");
 
             // On the title screen, inputs are re-enabled and mods rechecked. The forbidden-mod
             // window appears whenever any unauthorized mod is found.
@@ -924,9 +924,9 @@ namespace FFSPeak
         /// Map and lobby state are cleared only when no scene of that kind remains loaded after the
         /// unload. Unloading an unrelated scene while on a map changes nothing here.
         /// </summary>
-        private void OnSceneUnloaded(Scene arg0)
+        private void OnSceneUnloaded(Scene scene)
         {
-            Logger.LogInfo($"Unloaded scene : [{arg0.name}]");
+            Logger.LogInfo($"Unloaded scene : [{scene.name}]");
 
             if (!IsSceneLoaded("Level_"))
             {

@@ -689,7 +689,7 @@ namespace FFSPeak.PlayerState
         /// Has no local-player filter either. The payload repeats the envelope's name, map and
         /// timestamp, and HitPlayer carries the patch's boolean argument as received.
         /// </summary>
-        private void HandleArrowShot(int viewId, Vector3 vector, bool arg2)
+        private void HandleArrowShot(int viewId, Vector3 targetPosition, bool hitPlayer)
         {
             try
             {
@@ -699,8 +699,8 @@ namespace FFSPeak.PlayerState
                     Timestamp = (UnityEngine.Time.time - DeltaTimeOffset.GetValueOrDefault()),
                     LevelName = Plugin.GetMapName(),
                     ViewId = viewId,
-                    TargetPosition = vector,
-                    HitPlayer = arg2
+                    TargetPosition = targetPosition,
+                    HitPlayer = hitPlayer
                 };
                 PlayerNetworkManager.SendGameEvent(BuildGameEvent("arrow_shot", dto));
             }
@@ -1332,7 +1332,7 @@ namespace FFSPeak.PlayerState
         /// ItemViewId is -1, PrefabName is empty and the pose comes from lastHeldItem or the
         /// origin.
         /// </summary>
-        private void HandleSlotEmptied(Player player, byte arg2)
+        private void HandleSlotEmptied(Player player, byte slotId)
         {
             if (player.character != character)
             {
@@ -1340,7 +1340,7 @@ namespace FFSPeak.PlayerState
             }
 
             int prevBackpackId = -1;
-            if (arg2 == 3) // Backpack slot
+            if (slotId == 3) // Backpack slot
             {
                 if (currentEquippedBackpackViewId != -1)
                 {
@@ -1354,8 +1354,8 @@ namespace FFSPeak.PlayerState
             SendItemChange(
                 item: null,
                 reason: ItemChangeDTO.Reason.SlotEmptied,
-                fromSlotId: arg2,     // only one slot emptied
-                toSlotId: arg2,
+                fromSlotId: slotId,     // only one slot emptied
+                toSlotId: slotId,
                 previousBackpackViewId: prevBackpackId
             );
 

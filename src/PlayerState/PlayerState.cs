@@ -102,6 +102,7 @@ namespace FFSPeak.PlayerState
         /// consume and state callbacks added only once.
         /// </summary>
         private HashSet<int> registeredItemViewIDs = new HashSet<int>();
+        private List<Action> itemEventUnsubscribers = new List<Action>();
         private static CharacterRagdoll ragdoll;
         /// <summary>
         /// The live DTO that FixedUpdate writes into before each send. It is static, so
@@ -688,7 +689,7 @@ namespace FFSPeak.PlayerState
         /// Has no local-player filter either. The payload repeats the envelope's name, map and
         /// timestamp, and HitPlayer carries the patch's boolean argument as received.
         /// </summary>
-        private void HandleArrowShot(int viewId, Vector3 vector, bool arg2)
+        private void HandleArrowShot(int viewId, Vector3 targetPosition, bool hitPlayer)
         {
             try
             {
@@ -698,8 +699,8 @@ namespace FFSPeak.PlayerState
                     Timestamp = (UnityEngine.Time.time - DeltaTimeOffset.GetValueOrDefault()),
                     LevelName = Plugin.GetMapName(),
                     ViewId = viewId,
-                    TargetPosition = vector,
-                    HitPlayer = arg2
+                    TargetPosition = targetPosition,
+                    HitPlayer = hitPlayer
                 };
                 PlayerNetworkManager.SendGameEvent(BuildGameEvent("arrow_shot", dto));
             }
@@ -1331,7 +1332,7 @@ namespace FFSPeak.PlayerState
         /// ItemViewId is -1, PrefabName is empty and the pose comes from lastHeldItem or the
         /// origin.
         /// </summary>
-        private void HandleSlotEmptied(Player player, byte arg2)
+        private void HandleSlotEmptied(Player player, byte slotId)
         {
             if (player.character != character)
             {
@@ -1339,7 +1340,7 @@ namespace FFSPeak.PlayerState
             }
 
             int prevBackpackId = -1;
-            if (arg2 == 3) // Backpack slot
+            if (slotId == 3) // Backpack slot
             {
                 if (currentEquippedBackpackViewId != -1)
                 {
@@ -1353,8 +1354,8 @@ namespace FFSPeak.PlayerState
             SendItemChange(
                 item: null,
                 reason: ItemChangeDTO.Reason.SlotEmptied,
-                fromSlotId: arg2,     // only one slot emptied
-                toSlotId: arg2,
+                fromSlotId: slotId,     // only one slot emptied
+                toSlotId: slotId,
                 previousBackpackViewId: prevBackpackId
             );
 
@@ -1496,6 +1497,15 @@ namespace FFSPeak.PlayerState
             ArrowShooterPatch.OnArrowShot -= HandleArrowShot;
             AfflictionVisualPatch.OnChanged -= HandleAfflictionChanged;
 
+            foreach (var unsubscribe in itemEventUnsubscribers)
+            {
+                unsubscribe();
+            }
+            itemEventUnsubscribers.Clear();
+            foreach (var key in CharacterToPlayerState.Where(pair => pair.Value == this).Select(pair => pair.Key).ToList())
+            {
+                CharacterToPlayerState.Remove(key);
+            }
             registeredItemViewIDs.Clear();
             Backpacks.Clear();
             backpackSlotsByViewId.Clear();
@@ -1797,9 +1807,18 @@ namespace FFSPeak.PlayerState
             {
                 return;
             }
-            newItem.onStashAction += () => OnItemStashed(newItem);
-            newItem.OnConsumed += () => OnItemConsumed(newItem);
-            newItem.OnStateChange += state => OnItemStateChange(newItem, state);
+            void Stashed() => OnItemStashed(newItem);
+            void Consumed() => OnItemConsumed(newItem);
+            void StateChanged(ItemState state) => OnItemStateChange(newItem, state);
+            newItem.onStashAction += Stashed;
+            newItem.OnConsumed += Consumed;
+            newItem.OnStateChange += StateChanged;
+            itemEventUnsubscribers.Add(() =>
+            {
+                newItem.onStashAction -= Stashed;
+                newItem.OnConsumed -= Consumed;
+                newItem.OnStateChange -= StateChanged;
+            });
         }
     }
 

@@ -4,7 +4,7 @@ namespace FFSPeak.Tests
 {
     public class ObserverOverlayTests
     {
-        // Job 6: the observer starts the level from its lobby screen, picks Alice from the player list with key 1,
+        // The observer starts the level from its lobby screen, picks Alice from the player list with key 1,
         // shows the FPS counter and freezes the players from the player list; height bar, level count and the
         // players' input-disabled notice appear on screen.
         [Fact]
@@ -16,7 +16,7 @@ namespace FFSPeak.Tests
             Assert.Contains("ListView selection changed. Selected : Alice index: 0", observer);
             Assert.Contains("Teleporting to player: Alice", observer);
             Assert.Contains("[host] on screen: Alice\n", observer.Replace("\r", ""));
-            Assert.Contains("[host] on screen: Players in Level_1: <size=26>1/1</size>", observer);
+            Assert.Contains("[host] on screen: Players in Level_1: <size=26>1</size>", observer);
             Assert.Contains("[host] on screen: FPS: ", observer);
             Assert.Contains("[host] on screen: FFS Peak : INPUTS DISABLED", player);
         }

@@ -36,8 +36,8 @@ public class ToolboxUIManager : Singleton<ToolboxUIManager>
         Ui.Initialize();
         logger.LogMessage("ToolboxUIManager initialized");
 
-        // The panel starts hidden when Plugin.AutoOpenLuggages is true and visible otherwise.
-        SetDisplay(!Plugin.AutoOpenLuggages);
+        // The panel starts visible; the toolbox shortcut hides it.
+        SetDisplay(true);
     }
 
     public void SetDisplay(bool show)

@@ -12,11 +12,17 @@ namespace FFSPeak.Tests
     {
         public const string ObserverKey = "test-observer-key";
 
-        public static (string Output, string Root) Start(string args) => StartAsync(args).Result;
+        // config, when given, is written as the plug-in's config file before the start.
+        public static (string Output, string Root) Start(string args, string config = null) => StartAsync(args, config).Result;
 
-        public static async Task<(string Output, string Root)> StartAsync(string args)
+        public static async Task<(string Output, string Root)> StartAsync(string args, string config = null)
         {
             string root = Path.Combine(Path.GetTempPath(), "ffspeak-test-" + Guid.NewGuid().ToString("N"));
+            if (config != null)
+            {
+                Directory.CreateDirectory(Path.Combine(root, "BepInEx", "config"));
+                File.WriteAllText(Path.Combine(root, "BepInEx", "config", "com.github.alnolia.FFSPeak.cfg"), config);
+            }
             using var process = Launch("Host.dll", $"--root \"{root}\" {args}");
             var error = process.StandardError.ReadToEndAsync();
             string output = await process.StandardOutput.ReadToEndAsync() + await error;

@@ -30,6 +30,16 @@ namespace FFSPeak.Tests
             Assert.Contains("[host] nothing on screen is named Button_OpenLuggages", output);
         }
 
+        // With AutoOpenLuggages on, the suitcases open as the level loads and the toolbox is still shown at the start.
+        [Fact]
+        public void AutoOpenedSuitcasesLeaveTheToolboxShown()
+        {
+            var (output, _) = HostRun.Start("--name Watcher -observer --observer-key k -port 4612 --seconds 8 --airport-seconds 3 " +
+                "--at 7 click Button_OpenLuggages", "[AdminCommands]\nAutoOpenLuggages = true\n");
+            Assert.Contains("Successfully processed 2 out of 2 luggages", output);
+            Assert.Contains("[host] Button_OpenLuggages is not clickable", output);
+        }
+
         static ConfigEntry<KeyboardShortcut> Bind()
         {
             var config = new ConfigFile(Path.Combine(Path.GetTempPath(), "ffspeak-keys-" + Guid.NewGuid().ToString("N") + ".cfg"), false);
